@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using TelraLin.OutlookPlugin.SyncServices;
+
+namespace TelraLin.OutlookPlugin
+{
+    /// <summary>
+    /// Keeps the latest attempt per folder type in memory; only the start time is saved, as that
+    /// folder's last sync.
+    /// </summary>
+    class SyncAttemptTracker : ISyncAttemptTracker
+    {
+        private readonly Dictionary<FolderType, SyncAttemptDataElement> currentSyncAttempts = new Dictionary<FolderType, SyncAttemptDataElement>();
+
+        private readonly IPreferenceStorage _preferenceStorage;
+
+        public SyncAttemptTracker(IPreferenceStorage preferenceStorage)
+        {
+            _preferenceStorage = preferenceStorage;
+        }
+
+        public SyncAttemptDataElement GetLastAttempt(FolderType folderTypeId)
+        {
+            if (!currentSyncAttempts.TryGetValue(folderTypeId, out var returnValue))
+            {
+                // When there is no attempt in memory, the stored last sync is used as both start
+                // and finish, and the result is cached.
+                var lastSync = _preferenceStorage.GetLastSync(folderTypeId);
+                if (lastSync.HasValue)
+                {
+                    returnValue = new SyncAttemptDataElement
+                    {
+                        ItemsType = folderTypeId,
+                        Started = lastSync.Value,
+                        Completed = lastSync.Value
+                    };
+                    currentSyncAttempts[folderTypeId] = returnValue;
+                }
+            }
+            // Returns null when there is no attempt in memory and no stored time.
+            return returnValue;
+        }
+
+        public void SaveState()
+        {
+        }
+
+        public SyncAttemptDataElement StartNewAttempt(FolderType folderTypeId, bool fromUi)
+        {
+            var returnValue = new SyncAttemptDataElement
+            {
+                AttemptFromUi = fromUi,
+                ItemsType = folderTypeId,
+                Started = DateTime.Now,
+                CurrentSession = true
+            };
+            currentSyncAttempts[folderTypeId] = returnValue;
+            // The start time, not the finish, is saved, so a restart treats a started attempt as
+            // completed at that time.
+            _preferenceStorage.SetLastSync(folderTypeId, returnValue.Started);
+            return returnValue;
+        }
+
+        /// <summary>
+        /// At most one entry is returned: the latest attempt, if it started after minStart.
+        /// </summary>
+        public IEnumerable<SyncAttemptDataElement> GetHistory(DateTime minStart, FolderType folderTypeId)
+        {
+            var lastAttempt = GetLastAttempt(folderTypeId);
+            if (lastAttempt != null && lastAttempt.Started > minStart)
+                yield return lastAttempt;
+        }
+    }
+}
