@@ -144,6 +144,7 @@ namespace TelraLin.OutlookPlugin
                 IntPtr desktop = g.GetHdc();
                 int LogicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
                 int PhysicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);
+                g.ReleaseHdc(desktop);
                 // For example, 2160 physical rows against 1440 logical rows gives a factor of 1.5.
                 return (float)PhysicalScreenHeight / (float)LogicalScreenHeight;
             }

@@ -141,7 +141,7 @@ namespace TelraLin.OutlookPlugin
 								// account field is a live lookup field; otherwise
 								// AccountIdFieldName stays null and contacts are synced without
 								// company linking.
-								var fields = remoteDescriptors.FirstOrDefault(d => string.Equals(d.ApiName, contactSyncLogic.SyncParameters.MapObjectData.MapObjectId))?.Fields;
+								var fields = remoteDescriptors.FirstOrDefault(d => string.Equals(d.ApiName, contactSyncLogic.SyncParameters.MapObjectData.MapObjectId)).Fields;
 								var fieldToInclude = fields?.FirstOrDefault(f => f.Name == contactSyncLogic.SyncParameters.MapLocalAccountIdField(remoteDescriptors));
 								if (fieldToInclude != null && !fieldToInclude.Value.IsDeleted &&
 									(fieldToInclude.Value.DataType == FieldDataType.LookupRelationship || fieldToInclude.Value.DataType == FieldDataType.LookupMultiRelationships))

@@ -84,7 +84,7 @@ namespace TelraLin.OutlookPlugin
         /// Lists only enum members that carry a non-empty Description attribute, showing the
         /// description as the item text.
         /// </summary>
-        public static IValueAccessor<T> SetValue<T>(ComboBox combo, T value)
+        public static IValueAccessor<T> SetValue<T>(this ComboBox combo, T value)
         {
             if (!typeof(T).IsEnum)
             {
@@ -157,12 +157,12 @@ namespace TelraLin.OutlookPlugin
         }
 
         public static IValueAccessor<string> SetValue<T>(
-            ComboBox combo, string value,
-            IEnumerable<T> sourceValues, Func<T, string> valueAccessor, T? defaultValue = null, Label label = null) where T : struct
+            this ComboBox combo, string value,
+            IEnumerable<T> sourceValues, Func<T, string> valueAccessor, T? defaultItem = null, Label textLabel = null) where T : struct
         {
             return SetValue(
                 combo, value, sourceValues, valueAccessor, (s1, s2) => string.Equals(s1, s2, StringComparison.OrdinalIgnoreCase),
-                defaultValue ?? default(T), defaultValue != null, label);
+                defaultItem ?? default(T), defaultItem != null, textLabel);
         }
 
         /// <summary>
@@ -280,6 +280,17 @@ namespace TelraLin.OutlookPlugin
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Releases a COM object; anything that is not one (a managed stand-in) is left alone.
+        /// </summary>
+        public static void ReleaseComObject(object value)
+        {
+            if (value != null && System.Runtime.InteropServices.Marshal.IsComObject(value))
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(value);
+            }
         }
 
         public static void ShowEx(Exception ex)

@@ -76,13 +76,13 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                     {
                         // Each recipient is released as soon as it is read so no COM reference
                         // outlives the iteration, even when RecipientSmtp throws.
-                        Marshal.ReleaseComObject(recipient);
+                        Utils.ReleaseComObject(recipient);
                     }
                 }
             }
             finally
             {
-                Marshal.ReleaseComObject(recipients);
+                Utils.ReleaseComObject(recipients);
             }
 
             snapshot.To = string.Join(", ", to);
@@ -172,7 +172,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(attachment);
+                        Utils.ReleaseComObject(attachment);
                     }
                 }
             }
@@ -184,7 +184,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             {
                 if (attachments != null)
                 {
-                    Marshal.ReleaseComObject(attachments);
+                    Utils.ReleaseComObject(attachments);
                 }
             }
         }
@@ -215,7 +215,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             {
                 if (accessor != null)
                 {
-                    Marshal.ReleaseComObject(accessor);
+                    Utils.ReleaseComObject(accessor);
                 }
             }
         }
@@ -270,7 +270,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                     string smtp = AddressEntrySmtp(entry);
                     // Not reached when AddressEntrySmtp throws, so in that case the entry is left
                     // to the runtime.
-                    Marshal.ReleaseComObject(entry);
+                    Utils.ReleaseComObject(entry);
                     if (!string.IsNullOrEmpty(smtp))
                     {
                         return smtp;
@@ -305,7 +305,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                 if (entry != null)
                 {
                     string smtp = AddressEntrySmtp(entry);
-                    Marshal.ReleaseComObject(entry);
+                    Utils.ReleaseComObject(entry);
                     if (!string.IsNullOrEmpty(smtp))
                     {
                         return smtp;
@@ -331,7 +331,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             if (exchangeUser != null)
             {
                 string smtp = exchangeUser.PrimarySmtpAddress;
-                Marshal.ReleaseComObject(exchangeUser);
+                Utils.ReleaseComObject(exchangeUser);
                 return smtp;
             }
             return null;
@@ -359,7 +359,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(recipient);
+                        Utils.ReleaseComObject(recipient);
                     }
                 }
             }
@@ -370,7 +370,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             {
                 if (replyTo != null)
                 {
-                    Marshal.ReleaseComObject(replyTo);
+                    Utils.ReleaseComObject(replyTo);
                 }
             }
             return string.Join(", ", addresses);
@@ -400,15 +400,15 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             {
                 if (entry != null)
                 {
-                    Marshal.ReleaseComObject(entry);
+                    Utils.ReleaseComObject(entry);
                 }
                 if (currentUser != null)
                 {
-                    Marshal.ReleaseComObject(currentUser);
+                    Utils.ReleaseComObject(currentUser);
                 }
                 if (session != null)
                 {
-                    Marshal.ReleaseComObject(session);
+                    Utils.ReleaseComObject(session);
                 }
             }
         }
@@ -448,15 +448,15 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                 // parent is typed object and may not be a COM object.
                 if (parent != null && Marshal.IsComObject(parent))
                 {
-                    Marshal.ReleaseComObject(parent);
+                    Utils.ReleaseComObject(parent);
                 }
                 if (sentFolder != null)
                 {
-                    Marshal.ReleaseComObject(sentFolder);
+                    Utils.ReleaseComObject(sentFolder);
                 }
                 if (session != null)
                 {
-                    Marshal.ReleaseComObject(session);
+                    Utils.ReleaseComObject(session);
                 }
             }
         }

@@ -168,7 +168,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 if (!string.IsNullOrEmpty(folderId) && !Session.CompareEntryIDs(folderId, OutlookFolderId))
                 {
                   //не подходит - возвращаем ничего
-                  Marshal.ReleaseComObject(rdo);
+                  Utils.ReleaseComObject(rdo);
                   result = null;
                 }
               }
@@ -179,7 +179,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
             finally
             {
               if (parentFolder != null)
-                Marshal.ReleaseComObject(parentFolder);
+                Utils.ReleaseComObject(parentFolder);
             }
           }
         }
@@ -194,7 +194,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
       finally
       {
         if (rdo != null)
-          Marshal.ReleaseComObject(rdo);
+          Utils.ReleaseComObject(rdo);
       }
 
       return result;
@@ -207,7 +207,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
     {
       outlookSessionScopeHelper?.Dispose();
       if (rdoSession != null)
-        Marshal.ReleaseComObject(rdoSession);
+        Utils.ReleaseComObject(rdoSession);
     }
   }
 }

@@ -152,13 +152,13 @@ namespace TelraLin.OutlookPlugin.SyncServices
         {
             if (rdoFolder != null)
             {
-                Marshal.ReleaseComObject(rdoFolder);
+                Utils.ReleaseComObject(rdoFolder);
                 rdoFolder = null;
             }
 
             if (rdoItems != null)
             {
-                Marshal.ReleaseComObject(rdoItems);
+                Utils.ReleaseComObject(rdoItems);
                 rdoItems = null;
             }
 
@@ -196,7 +196,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 }
                 else
                 {
-                    Marshal.ReleaseComObject(current);
+                    Utils.ReleaseComObject(current);
                 }
 
                 try
@@ -343,7 +343,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 {
                     if (found != null)
                     {
-                        Marshal.ReleaseComObject(found);
+                        Utils.ReleaseComObject(found);
                     }
                 }
             }

@@ -46,7 +46,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
       }
       finally
       {
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(items);
+        Utils.ReleaseComObject(items);
       }
     }
 

@@ -421,7 +421,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 							{
 								// Each COM wrapper is released at once so the loop does not keep
 								// them alive until garbage collection.
-								Marshal.ReleaseComObject(attachment);
+								Utils.ReleaseComObject(attachment);
 							}
 						}
 					}
@@ -440,7 +440,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 				{
 					if (attachments != null)
 					{
-						Marshal.ReleaseComObject(attachments);
+						Utils.ReleaseComObject(attachments);
 					}
 				}
 			}

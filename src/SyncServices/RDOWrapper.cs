@@ -158,7 +158,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
     {
       if (!ReferenceEquals(_rdoValue, null))
       {
-        Marshal.ReleaseComObject(_rdoValue);
+        Utils.ReleaseComObject(_rdoValue);
         _rdoValue = default(TRDO);
       }
     }
