@@ -20,6 +20,7 @@ namespace TelraLin.OutlookPlugin.Tests
         public Outlook.Application Outlook { get; private set; }
         public AddinModule Addin { get; private set; }
         public ClassFactory Factory => ClassFactory.Instance;
+        public TelraLin.Stubs.TelraLinServer.Server Server { get; private set; }
 
         private AddinSession(string folder)
         {
@@ -50,6 +51,35 @@ namespace TelraLin.OutlookPlugin.Tests
             Directory.CreateDirectory(session.Folder);
             session.Restart();
             return session;
+        }
+
+        /// <summary>A new user whose add-in points at a server stand-in of its own.</summary>
+        public static AddinSession StartWithServer()
+        {
+            var server = new TelraLin.Stubs.TelraLinServer.Server(0, null);
+            server.Start();
+            // A redirect port of its own, so that sign-ins of test runs side by side don't meet.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryPath))
+            {
+                key.SetValue("OAuthRedirectUri", "http://127.0.0.1:" + port + "/oauth/callback/");
+            }
+            var session = StartNew(server.BaseUrl);
+            session.Server = server;
+            return session;
+        }
+
+        /// <summary>Signs in as the sign-in page does, through MainLogicService, and waits for the descriptors.</summary>
+        public void SignIn(bool saveToken = true)
+        {
+            Factory.MainLogic.AttemptLogin(saveToken);
+            for (int i = 0; i < 100 && Factory.UserSettingsLoader.Settings.RemoteDescriptors == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
         }
 
         /// <summary>Stops the add-in and starts it again on the same store, as a restart of Outlook does.</summary>
@@ -100,6 +130,7 @@ namespace TelraLin.OutlookPlugin.Tests
         {
             Addin?.Stop();
             Addin = null;
+            Server?.Dispose();
             try
             {
                 Directory.Delete(Folder, true);
