@@ -91,6 +91,20 @@ namespace TelraLin.Stubs.TelraLinServer
             }
         }
 
+        /// <summary>Sets fields of a record (IsDeleted "true" deletes it) and touches its ModificationDate,
+        /// as an edit by a TelraLin user does.</summary>
+        public void ChangeRecord(string objectName, string id, IDictionary<string, string> values)
+        {
+            lock (_gate)
+            {
+                ObjectDef obj = _store.Object(objectName) ?? throw new ArgumentException("Unknown object " + objectName, nameof(objectName));
+                var record = obj.Records.Single(r => r[DataStore.IdField] == id);
+                foreach (var pair in values) { record[pair.Key] = pair.Value; }
+                DataActions.Touch(obj, record);
+                if (_dataFile != null) { _store.Save(_dataFile); }
+            }
+        }
+
         /// <summary>The bytes stored on a File field of a record, or null.</summary>
         public byte[] GetFile(string objectName, string fieldName, string recordId)
         {
