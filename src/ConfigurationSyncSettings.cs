@@ -720,6 +720,9 @@ namespace TelraLin.OutlookPlugin
             switch (remoteDataType)
             {
                 case FieldDataType.Text:
+                case FieldDataType.TextPhone:
+                case FieldDataType.TextEmail:
+                case FieldDataType.TextUrl:
                 case FieldDataType.LookupRelationship:
                 case FieldDataType.PickList:
                 case FieldDataType.LookupMultiRelationships:
@@ -750,8 +753,8 @@ namespace TelraLin.OutlookPlugin
 
                     string compatibilityError = null;
 
-                    // Text-like CRM types (text, lookups and picklists) all count as text. For
-                    // example, a string Outlook field mapped to a PickList field passes.
+                    // Text-like CRM types (text, phone, e-mail, URL, lookups and picklists) all count
+                    // as text. For example, a string Outlook field mapped to a PickList field passes.
                     if (sourceType == typeof(string))
                     {
                         if (!IsText(remote.DataType))

@@ -126,6 +126,33 @@ namespace TelraLin.OutlookPlugin.Tests
             return null;
         }
 
+        /// <summary>
+        /// Runs the action; the first modal dialog it opens (a message box or the folder picker)
+        /// is handed to handle, which must close it.
+        /// </summary>
+        public static void WithDialog(Action action, Action<Form> handle)
+        {
+            var before = Application.OpenForms.Cast<Form>().ToList();
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !before.Contains(f));
+                    if (dialog != null)
+                    {
+                        timer.Stop();
+                        handle(dialog);
+                    }
+                };
+                timer.Start();
+                action();
+            }
+        }
+
+        /// <summary>The text of a message box (Mono's MessageBoxForm keeps it in a field).</summary>
+        public static string MessageText(Form messageBox) =>
+            (string)messageBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(messageBox);
+
         public void Dispose()
         {
             Addin?.Stop();

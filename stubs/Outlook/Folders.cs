@@ -163,7 +163,9 @@ namespace Microsoft.Office.Interop.Outlook
 
                 var ok = new Button { Name = "okButton", Text = "OK", DialogResult = DialogResult.OK, Enabled = false };
                 var cancel = new Button { Name = "cancelButton", Text = "Cancel", DialogResult = DialogResult.Cancel };
-                tree.AfterSelect += (s, e) => ok.Enabled = tree.SelectedNode != null;
+                // Read on selection: under Mono the tree has no selected node once the dialog is closed.
+                string picked = null;
+                tree.AfterSelect += (s, e) => ok.Enabled = (picked = (string)e.Node?.Tag) != null;
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
                 buttons.Controls.Add(cancel);
                 buttons.Controls.Add(ok);
@@ -173,9 +175,9 @@ namespace Microsoft.Office.Interop.Outlook
                 form.AcceptButton = ok;
                 form.CancelButton = cancel;
 
-                if (form.ShowDialog() != DialogResult.OK || tree.SelectedNode == null)
+                if (form.ShowDialog() != DialogResult.OK || picked == null)
                     return null;
-                return store.FolderObject((string)tree.SelectedNode.Tag);
+                return store.FolderObject(picked);
             }
         }
 
