@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using TelraLin.OutlookPlugin.SyncServices;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -79,6 +80,61 @@ namespace TelraLin.OutlookPlugin.Tests
             for (int i = 0; i < 100 && Factory.UserSettingsLoader.Settings.RemoteDescriptors == null; i++)
             {
                 System.Threading.Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Turns contact sync on with the contacts page's default mapping and folder, saved as its
+        /// Save does; change adjusts the values first.
+        /// </summary>
+        public void SaveContactSettings(Action<SyncParameters> change = null)
+        {
+            var parameters = SyncParameters.CreateDefault(FolderType.Contacts);
+            parameters.SyncEnabled = true;
+            var settings = parameters.Settings;
+            settings.OutlookFolderId = new OutlookFolderId { FolderId = ContactsFolder.EntryID, FolderPath = ContactsFolder.FolderPath };
+            parameters.Settings = settings;
+            parameters.MapCompanyField = "Name";
+            parameters.MapObjectData = new MapObjectData
+            {
+                MapObjectId = "Contact",
+                KeyFields = new[] { Match("Email1Address", "Email") },
+                DataFields = new[] { Match("BusinessTelephoneNumber", "Work_Phone"), Match("FirstName", "First_Name"), Match("FullName", "Name"),
+                    Match("LastName", "Last_Name"), Match("MobileTelephoneNumber", "Mobile"), Match("Notes", "Description") },
+            };
+            change?.Invoke(parameters);
+            Factory.UserSettingsLoader.Settings.Contacts = parameters;
+            Factory.DbRemoteId.SetLastAnchor(FolderType.Contacts, null);
+            Addin.HookActiveWindow();
+            Factory.UserSettingsLoader.SaveAsync(false).Wait();
+        }
+
+        private static FieldMatch Match(string outlook, string telraLin)
+        {
+            return new FieldMatch { FieldInOutlook = outlook, FieldInTelraLin = telraLin };
+        }
+
+        public Outlook.MAPIFolder ContactsFolder => Outlook.Session.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
+
+        /// <summary>Runs the add-in's sync command and returns its attempt once it has ended.</summary>
+        public SyncAttemptDataElement Sync(FolderType folderType, bool fromUi = false)
+        {
+            Assert.True(Addin.StartSync(folderType, fromUi).Wait(TimeSpan.FromSeconds(60)), "the sync did not end");
+            return Factory.SyncAttemptTracker.GetLastAttempt(folderType);
+        }
+
+        /// <summary>
+        /// Changes a record on the server as another TelraLin client does: a DataAction request with
+        /// one row of field elements, e.g. "&lt;Id&gt;20&lt;/Id&gt;&lt;Mobile&gt;1&lt;/Mobile&gt;".
+        /// </summary>
+        public void ServerAction(string objectName, string action, string row)
+        {
+            using (var web = new System.Net.WebClient())
+            {
+                web.Headers[System.Net.HttpRequestHeader.Authorization] = "Bearer " + Factory.PreferenceStorage.AuthenticationToken;
+                web.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                var body = "<Data><" + objectName + ">" + row + "</" + objectName + "></Data>";
+                Assert.Contains("<Success>true", web.UploadString(Server.BaseUrl + "DataAction/" + objectName + "?action=" + action, "=" + Uri.EscapeDataString(body)));
             }
         }
 

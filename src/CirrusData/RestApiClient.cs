@@ -1828,12 +1828,11 @@ namespace TelraLin.OutlookPlugin.CirrusData
         }
 
 
-        // Escapes '%' and '+' so they survive the query string.
+        // Escapes the query so every character, '&' and '#' too, survives the query string.
         private string ExecuteSelectQuery(string selectQuery)
         {
             string serverResponse = null;
-            // Only '%' and '+' are escaped; other characters are passed on to the URL as they are.
-            string uriEncodedSelect = selectQuery.Replace("%", "%25").Replace("+", "%2B");
+            string uriEncodedSelect = Uri.EscapeDataString(selectQuery);
             ExecuteWithReAuthentication(
                 () => { serverResponse = GetServerResponse("Query", "selectQuery=" + uriEncodedSelect); });
 
