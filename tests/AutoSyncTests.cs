@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using TelraLin.OutlookPlugin.SyncServices;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -8,27 +7,13 @@ namespace TelraLin.OutlookPlugin.Tests
 {
     public class AutoSyncTests
     {
-        private static void EnableContactSync(AddinSession session)
-        {
-            var contacts = SyncParameters.CreateDefault(FolderType.Contacts);
-            contacts.SyncEnabled = true;
-            contacts.MapObjectData = new MapObjectData
-            {
-                MapObjectId = "Contact",
-                KeyFields = new[] { new FieldMatch { FieldInOutlook = "Email1Address", FieldInTelraLin = "Email" } },
-                DataFields = new[] { new FieldMatch { FieldInOutlook = "LastName", FieldInTelraLin = "Last_Name" } }
-            };
-            session.Factory.UserSettingsLoader.Settings.Contacts = contacts;
-            session.Factory.UserSettingsLoader.SaveAsync(false).Wait();
-        }
-
         [Fact]
         public void TheTimerSyncsAFolderOnlyOnceItsPeriodHasPassed()
         {
             using (var session = AddinSession.StartWithServer())
             {
                 session.SignIn();
-                EnableContactSync(session);
+                session.SaveContactSettings();
 
                 // The period is 24 hours; the last sync started an hour ago, then a day ago.
                 session.Factory.PreferenceStorage.SetLastSync(FolderType.Contacts, DateTime.Now.AddHours(-1));
@@ -58,7 +43,7 @@ namespace TelraLin.OutlookPlugin.Tests
             using (var session = AddinSession.StartWithServer())
             {
                 session.SignIn();
-                EnableContactSync(session);
+                session.SaveContactSettings();
                 session.Factory.SyncAttemptTracker.StartNewAttempt(FolderType.Contacts, true);
 
                 Assert.False(session.Factory.MainLogic.CanAutoSyncNow(FolderType.Contacts));
