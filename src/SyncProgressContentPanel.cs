@@ -294,7 +294,7 @@ namespace TelraLin.OutlookPlugin
 			// The measured height is multiplied by dpiFactor, which starts at 1.
 			control.Size = new Size(detailPanel!.Width, (int)((float)control.CalculateHeight() * dpiFactor));
 			control.Visible = true;
-			control.ResumeLayout(performLayout: false);
+			control.ResumeLayout(performLayout: true);
 		}
 
 		private void CreateSyncProgressRecordControl(SyncProgressRecordView control)
@@ -337,10 +337,10 @@ namespace TelraLin.OutlookPlugin
 							Width = 100f
 						});
 						detailPanel.RowStyles.Clear();
-						detailPanel.RowStyles.Add(new ColumnStyle
+						detailPanel.RowStyles.Add(new RowStyle
 						{
 							SizeType = SizeType.AutoSize,
-							Width = 100f
+							Height = 100f
 						});
 						detailPaneMoreData = new Label();
 						detailPaneMoreData.Visible = false;
@@ -445,8 +445,11 @@ namespace TelraLin.OutlookPlugin
 					streamWriter.Flush();
 				}
 			}
-			// Opens the file with its associated program; the returned Process is only disposed.
-			using (Process.Start(fileOperation.GetFilePath())!)
+			// Opens the file with its associated program (on Unix through xdg-open, which Mono's
+			// Process.Start(document) never reaches); the returned Process is only disposed.
+			using (Environment.OSVersion.Platform == PlatformID.Unix
+				? Process.Start(new ProcessStartInfo("xdg-open", "\"" + fileOperation.GetFilePath() + "\"") { UseShellExecute = false })
+				: Process.Start(fileOperation.GetFilePath())!)
 			{
 			}
 		}
