@@ -122,9 +122,10 @@ namespace TelraLin.OutlookPlugin
         {
             // While the list is closed, the wheel event is marked handled. Scrolling the panel
             // then does not change a combo's selection.
-            if (!((ComboBox)sender).DroppedDown)
+            // Mono passes plain MouseEventArgs, which cannot be marked handled.
+            if (!((ComboBox)sender).DroppedDown && e is HandledMouseEventArgs handled)
             {
-                ((HandledMouseEventArgs)e).Handled = true;
+                handled.Handled = true;
             }
         }
 
