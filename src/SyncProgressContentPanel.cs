@@ -445,13 +445,8 @@ namespace TelraLin.OutlookPlugin
 					streamWriter.Flush();
 				}
 			}
-			// Opens the file with its associated program (on Unix through xdg-open, which Mono's
-			// Process.Start(document) never reaches); the returned Process is only disposed.
-			using (Environment.OSVersion.Platform == PlatformID.Unix
-				? Process.Start(new ProcessStartInfo("xdg-open", "\"" + fileOperation.GetFilePath() + "\"") { UseShellExecute = false })
-				: Process.Start(fileOperation.GetFilePath())!)
-			{
-			}
+			// Opens the file with its associated program.
+			Utils.OpenWithShell(fileOperation.GetFilePath());
 		}
 
 		/// <summary>

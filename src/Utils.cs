@@ -293,6 +293,19 @@ namespace TelraLin.OutlookPlugin
             }
         }
 
+        /// <summary>
+        /// Opens a URL or document with the desktop's program for it. Mono's Process.Start never
+        /// reaches the desktop opener, so on Unix xdg-open is started with the target.
+        /// </summary>
+        public static void OpenWithShell(string target)
+        {
+            using (Environment.OSVersion.Platform == PlatformID.Unix
+                ? System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false })
+                : System.Diagnostics.Process.Start(target))
+            {
+            }
+        }
+
         public static void ShowEx(Exception ex)
         {
             ClassFactory.Instance.NotificationService.NotifyError(ex);

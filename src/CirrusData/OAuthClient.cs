@@ -112,7 +112,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 try
                 {
                     _logger.WriteDebugLog("OAuth: opening the browser at " + AuthorizeUrl);
-                    OpenBrowser(authorizeUrl.AbsoluteUri);
+                    Utils.OpenWithShell(authorizeUrl.AbsoluteUri);
                 }
                 catch (Exception ex)
                 {
@@ -209,28 +209,6 @@ namespace TelraLin.OutlookPlugin.CirrusData
             {
                 _logger.Log("OAuth: sign-in server not reachable", ex);
                 return Failed("Cannot reach the sign-in server " + AuthorizeUrl.GetLeftPart(UriPartial.Authority) + ": " + ex.Message);
-            }
-        }
-
-        private static void OpenBrowser(string url)
-        {
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-            {
-                // Mono's Process.Start(url) never reaches the desktop opener, so xdg-open is
-                // started directly with the URL as its argument.
-                var startInfo = new ProcessStartInfo("xdg-open", "\"" + url + "\"")
-                {
-                    UseShellExecute = false
-                };
-                using (Process.Start(startInfo))
-                {
-                }
-            }
-            else
-            {
-                using (Process.Start(url))
-                {
-                }
             }
         }
 
