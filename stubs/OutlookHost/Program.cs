@@ -57,12 +57,20 @@ namespace OutlookHost
             itemList.SelectedIndexChanged += (s, e) => Select();
             Activated += (s, e) => ShowItems();
             addin.RibbonInvalidated += (s, e) => UpdateCommands();
+            // Outlook asks the add-in for its commands' state again and again; once a second will do.
+            var poll = new Timer { Interval = 1000 };
+            poll.Tick += (s, e) => UpdateCommands();
             Load += (s, e) =>
             {
                 addin.Start(outlook);
                 ShowFolders();
+                poll.Start();
             };
-            FormClosed += (s, e) => addin.Stop();
+            FormClosed += (s, e) =>
+            {
+                poll.Dispose();
+                addin.Stop();
+            };
         }
 
         private Button AddCommand(string text, Action command)
