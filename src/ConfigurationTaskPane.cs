@@ -49,7 +49,10 @@ namespace TelraLin.OutlookPlugin
             }
             else
             {
-                ActiveConfigurationTaskPane = null;
+                if (ActiveConfigurationTaskPane == this)
+                {
+                    ActiveConfigurationTaskPane = null;
+                }
                 tmrRefresh.Enabled = false;
             }
         }

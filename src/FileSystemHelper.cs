@@ -157,10 +157,17 @@ namespace TelraLin.OutlookPlugin
         }
 
         /// <summary>
-        /// The historic listeners are disposed but their fields are kept.
+        /// The listeners leave Trace and are disposed; the historic ones keep their fields.
         /// </summary>
         void DisposeLogs()
         {
+            foreach (var log in new TraceListener[] { errorLog, verboseLog, errorHistoricLog, verboseHistoricLog })
+            {
+                if (log != null)
+                {
+                    Trace.Listeners.Remove(log);
+                }
+            }
             errorLog?.Dispose();
             verboseLog?.Dispose();
             errorHistoricLog?.Dispose();
@@ -358,9 +365,8 @@ namespace TelraLin.OutlookPlugin
                     historicLogs = null;
                 }
 
-                // hh is a 12-hour clock with no AM/PM, so morning and evening runs at the same
-                // time give the same name, and the later run truncates the earlier file.
-                var timeStamp = DateTime.Now.ToString("yyyy-MM-dd hh-mm", CultureInfo.InvariantCulture);
+                // HH is the 24-hour clock, so morning and evening runs get names of their own.
+                var timeStamp = DateTime.Now.ToString("yyyy-MM-dd HH-mm", CultureInfo.InvariantCulture);
                 errorLog = CreateLogFile(logFolder, "errors.log", SourceLevels.Error);
                 // historicLogs is null when history is off, so this returns null.
                 errorHistoricLog = CreateLogFile(historicLogs, "errors_" + timeStamp + ".log", SourceLevels.Error);

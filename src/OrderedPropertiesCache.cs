@@ -73,6 +73,7 @@ namespace TelraLin.OutlookPlugin
 
 		private OrderedPropertiesCache(OrderedPropertiesCache source)
 		{
+			this.DataType = source.DataType;
 			this.cachedSortedProperties = new List<PropertyInfoSortable<PropertyInfo>>(source.cachedSortedProperties);
 			this.propertiesByNames = new Dictionary<string, PropertyInfoSortable<PropertyInfo>>(source.propertiesByNames);
 		}

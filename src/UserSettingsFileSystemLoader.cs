@@ -92,44 +92,48 @@ namespace TelraLin.OutlookPlugin
 
         private void SaveSettings(string userId, bool notifySaved)
         {
-            // Taken once into a local so all files below are written from the same object even if
-            // Settings is replaced during the save.
-            var settings = this.settings;
-            if (settings == null)
+            // One save or load at a time: the files and the baseline are written together.
+            lock (settingsLoaderLock)
             {
-                throw new InvalidOperationException("Settings are not loaded");
-            }
-
-            using (Stream stream = _fileSystemHelper.Settings(userId).Create())
-            {
-                settingsSerializer.Serialize(stream, settings);
-            }
-
-            using (Stream stream = _fileSystemHelper.SharedSettings.Create())
-            {
-                sharedSettingsSerializer.Serialize(stream, settings.SharedSettings);
-            }
-
-            // The cache file is rewritten only when the descriptors changed, so the download time
-            // marks the last real change.
-            if (settings.RemoteDescriptors != null)
-            {
-                var remoteInfoCache = LoadRemoteInfoCache(userId) ?? new RemoteInfoCache();
-                var original = remoteInfoCache.Clone();
-                remoteInfoCache.RemoteDescriptors = settings.RemoteDescriptors;
-                if (!remoteInfoCache.Equals(original))
+                // Taken once into a local so all files below are written from the same object even if
+                // Settings is replaced during the save.
+                var settings = this.settings;
+                if (settings == null)
                 {
-                    remoteInfoCache.DownloadedUtc = DateTime.UtcNow;
-                    using (Stream stream = _fileSystemHelper.RemoteInfo(userId).Create())
+                    throw new InvalidOperationException("Settings are not loaded");
+                }
+
+                using (Stream stream = _fileSystemHelper.Settings(userId).Create())
+                {
+                    settingsSerializer.Serialize(stream, settings);
+                }
+
+                using (Stream stream = _fileSystemHelper.SharedSettings.Create())
+                {
+                    sharedSettingsSerializer.Serialize(stream, settings.SharedSettings);
+                }
+
+                // The cache file is rewritten only when the descriptors changed, so the download time
+                // marks the last real change.
+                if (settings.RemoteDescriptors != null)
+                {
+                    var remoteInfoCache = LoadRemoteInfoCache(userId) ?? new RemoteInfoCache();
+                    var original = remoteInfoCache.Clone();
+                    remoteInfoCache.RemoteDescriptors = settings.RemoteDescriptors;
+                    if (!remoteInfoCache.Equals(original))
                     {
-                        remoteInfoSerializer.Serialize(stream, remoteInfoCache);
+                        remoteInfoCache.DownloadedUtc = DateTime.UtcNow;
+                        using (Stream stream = _fileSystemHelper.RemoteInfo(userId).Create())
+                        {
+                            remoteInfoSerializer.Serialize(stream, remoteInfoCache);
+                        }
                     }
                 }
-            }
 
-            // The baseline is reset only after all writes succeed; a failed write leaves
-            // HasChanges true.
-            originalSettings = settings.Clone();
+                // The baseline is reset only after all writes succeed; a failed write leaves
+                // HasChanges true.
+                originalSettings = settings.Clone();
+            }
 
             if (notifySaved)
             {
@@ -149,59 +153,62 @@ namespace TelraLin.OutlookPlugin
 
         private void LoadSettings(bool force)
         {
-            var userId = UserId;
-            // Shared settings are read after the user file and override the per-user values, since
-            // one shared file serves all users.
-            if (force || settings?.UserId != userId)
+            lock (settingsLoaderLock)
             {
-                UserConfigurableSettings userSettings = null;
-                using (var stream = _fileSystemHelper.Settings(userId).Read())
+                var userId = UserId;
+                // Shared settings are read after the user file and override the per-user values, since
+                // one shared file serves all users.
+                if (force || settings?.UserId != userId)
                 {
-                    if (stream != null)
+                    UserConfigurableSettings userSettings = null;
+                    using (var stream = _fileSystemHelper.Settings(userId).Read())
                     {
-                        // A corrupt or incompatible file falls back to defaults instead of failing
-                        // the load.
-                        try
+                        if (stream != null)
                         {
-                            userSettings = (UserConfigurableSettings)settingsSerializer.Deserialize(stream);
-                        }
-                        catch (InvalidOperationException)
-                        {
+                            // A corrupt or incompatible file falls back to defaults instead of failing
+                            // the load.
+                            try
+                            {
+                                userSettings = (UserConfigurableSettings)settingsSerializer.Deserialize(stream);
+                            }
+                            catch (InvalidOperationException)
+                            {
+                            }
                         }
                     }
-                }
 
-                if (userSettings == null)
-                {
-                    userSettings = new UserConfigurableSettings();
-                }
-
-                using (var stream = _fileSystemHelper.SharedSettings.Read())
-                {
-                    if (stream != null)
+                    if (userSettings == null)
                     {
-                        try
+                        userSettings = new UserConfigurableSettings();
+                    }
+
+                    using (var stream = _fileSystemHelper.SharedSettings.Read())
+                    {
+                        if (stream != null)
                         {
-                            userSettings.SharedSettings = (SharedSyncSettings)sharedSettingsSerializer.Deserialize(stream);
-                        }
-                        catch (InvalidOperationException)
-                        {
+                            try
+                            {
+                                userSettings.SharedSettings = (SharedSyncSettings)sharedSettingsSerializer.Deserialize(stream);
+                            }
+                            catch (InvalidOperationException)
+                            {
+                            }
                         }
                     }
-                }
 
-                userSettings.UserId = userId;
-                settings = userSettings;
-                // Descriptors from the cache override any in the user file; they are never read
-                // from it, since that property is not serialized.
-                var remoteDescriptors = LoadRemoteInfoCache(userId)?.RemoteDescriptors;
-                if (remoteDescriptors != null)
-                {
-                    settings.RemoteDescriptors = remoteDescriptors;
+                    userSettings.UserId = userId;
+                    settings = userSettings;
+                    // Descriptors from the cache override any in the user file; they are never read
+                    // from it, since that property is not serialized.
+                    var remoteDescriptors = LoadRemoteInfoCache(userId)?.RemoteDescriptors;
+                    if (remoteDescriptors != null)
+                    {
+                        settings.RemoteDescriptors = remoteDescriptors;
+                    }
+                    // The baseline is taken after every merge step, so loading alone never counts as a
+                    // change.
+                    originalSettings = settings.Clone();
                 }
-                // The baseline is taken after every merge step, so loading alone never counts as a
-                // change.
-                originalSettings = settings.Clone();
             }
         }
 

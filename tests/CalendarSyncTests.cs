@@ -63,6 +63,12 @@ namespace TelraLin.OutlookPlugin.Tests
             }
         }
 
+        [Fact]
+        public void ADateWithNoZoneIsSentWithItsSeconds()
+        {
+            Assert.Equal("2024-05-06 00:00:00", CirrusData.RestApiClient.SerializeDate(new DateTime(2024, 5, 6), false));
+        }
+
         /// <summary>The window runs from two weeks before today to six months after it (the defaults).</summary>
         [Theory]
         [InlineData(true, -2, -1, false)]

@@ -157,6 +157,20 @@ namespace TelraLin.OutlookPlugin.Tests
             }
         }
 
+        [Fact]
+        public void WithNoContactFieldRelatedToTheCompanyObjectTheAccountIdFieldIsTheConfiguredOne()
+        {
+            var parameters = SyncParameters.CreateDefault(FolderType.Contacts);
+            parameters.MapObjectData = new MapObjectData { MapObjectId = "Contact" };
+            var contact = new CirrusData.ObjectDescriptor
+            {
+                ApiName = "Contact",
+                Fields = new[] { new CirrusData.FieldDescriptor { Name = "OwnerId", DataType = CirrusData.FieldDataType.LookupRelationship, RelatedObjectTypes = "User" } },
+            };
+
+            Assert.Equal("AccountId", parameters.MapLocalAccountIdField(new[] { contact }));
+        }
+
         private static SyncSettings With(SyncSettings settings, SyncConflictResolution rule, SyncDirection direction = SyncDirection.BothWays)
         {
             settings.SyncDirection = direction;

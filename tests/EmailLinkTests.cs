@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Text;
 using System.Windows.Forms;
+using TelraLin.OutlookPlugin.CirrusData;
 using TelraLin.OutlookPlugin.EmailLinking;
 using TelraLin.OutlookPlugin.Properties;
 using Xunit;
@@ -21,9 +24,10 @@ namespace TelraLin.OutlookPlugin.Tests
                 session.SignIn();
                 Select(session, AddReceivedMail(session));
 
-                var (message, tempFolder) = AddEmail(session, "Northwind");
+                var (message, tempFolder, okWhileBusy) = AddEmail(session, "Northwind");
 
                 Assert.Equal(string.Format(Resources.AddEmailDone, 2, 0, 1), message);
+                Assert.False(okWhileBusy);
                 var email = session.Server.GetRecords("Email").Single(r => r["Subject"] == "Price list");
                 Assert.Equal("maria.anders@northwind.example", email["From"]);
                 Assert.Equal("Received", email["EmailStatus"]);
@@ -46,12 +50,25 @@ namespace TelraLin.OutlookPlugin.Tests
                 Select(session, AddReceivedMail(session));
                 AddEmail(session, null);
 
-                var (message, _) = AddEmail(session, "Northwind");
+                var (message, _, _) = AddEmail(session, "Northwind");
 
                 Assert.Equal(string.Format(Resources.AddEmailDone, 1, 1, 0), message);
                 var email = session.Server.GetRecords("Email").Single(r => r["Subject"] == "Price list");
                 Assert.Single(session.Server.GetRecords("EmailLink"), r => r["EmailId"] == email["Id"]);
                 Assert.Single(session.Server.GetRecords("Document"), r => r["EmailId"] == email["Id"]);
+            }
+        }
+
+        [Fact]
+        public void ALinkObjectThatCouldNotBeReadIsReadAgainOnTheNextUse()
+        {
+            using (var session = AddinSession.StartWithServer())
+            {
+                session.SignIn();
+                var service = new EmailLinkService(FailingOnce.Wrap(session.Factory.ApiClient, "EmailLink"));
+
+                Assert.Equal(new[] { "Contact" }, service.GetLinkTargets().Select(t => t.ObjectName));
+                Assert.Contains(service.GetLinkTargets(), t => t.ObjectName == "Account");
             }
         }
 
@@ -102,13 +119,15 @@ namespace TelraLin.OutlookPlugin.Tests
         /// <summary>
         /// Runs the command and works its dialog as a user does: once the matches are chosen,
         /// searches the accounts for <paramref name="account"/> and checks the first found (none when
-        /// null), presses OK and closes the message that follows. Returns that message and the
-        /// folder the attachments were saved to.
+        /// null), presses OK and closes the message that follows. Returns that message, the
+        /// folder the attachments were saved to, and whether OK or the results list was on while
+        /// the add ran and the found account was checked again.
         /// </summary>
-        private static (string message, string tempFolder) AddEmail(AddinSession session, string account)
+        private static (string message, string tempFolder, bool okWhileBusy) AddEmail(AddinSession session, string account)
         {
             frmAddEmailToRecord form = null;
             string message = null, tempFolder = null;
+            bool okWhileBusy = false;
             int step = 0;
             var deadline = DateTime.Now.AddSeconds(30);
             var timer = new Timer { Interval = 100 };
@@ -148,7 +167,14 @@ namespace TelraLin.OutlookPlugin.Tests
                     {
                         results.Items[0].Checked = true;
                     }
-                    Get<Button>(form, "btnOk").PerformClick();
+                    var ok = Get<Button>(form, "btnOk");
+                    ok.PerformClick();
+                    if (account != null)
+                    {
+                        results.Items[0].Checked = false;
+                        results.Items[0].Checked = true;
+                        okWhileBusy = ok.Enabled || results.Enabled;
+                    }
                     step = 2;
                 }
             };
@@ -161,7 +187,33 @@ namespace TelraLin.OutlookPlugin.Tests
             {
                 timer.Dispose();
             }
-            return (message, tempFolder);
+            return (message, tempFolder, okWhileBusy);
+        }
+
+        /// <summary>The add-in's API client, but the first read of one object's fields fails as a dropped connection does.</summary>
+        private sealed class FailingOnce : RealProxy
+        {
+            private readonly IApiClient api;
+            private string failing;
+
+            private FailingOnce(IApiClient api, string objectName) : base(typeof(IApiClient))
+            {
+                this.api = api;
+                failing = objectName;
+            }
+
+            public static IApiClient Wrap(IApiClient api, string objectName) => (IApiClient)new FailingOnce(api, objectName).GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                if (call.MethodName == nameof(IApiClient.GetObjectFields) && (string)call.Args[0] == failing)
+                {
+                    failing = null;
+                    return new ReturnMessage(new System.Net.WebException("The connection was closed."), call);
+                }
+                return new ReturnMessage(call.MethodBase.Invoke(api, call.Args), null, 0, call.LogicalCallContext, call);
+            }
         }
 
         private static T Get<T>(object owner, string field)

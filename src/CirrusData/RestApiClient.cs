@@ -546,8 +546,8 @@ namespace TelraLin.OutlookPlugin.CirrusData
             {
                 var queryMapObjectId = syncParameters.MapObjectData.MapObjectId;
                 var queryMapPictureField = syncParameters.MapPictureField;
-                var queryString = $"fileName={fileName}&fieldName={queryMapPictureField}&objectName={queryMapObjectId}&RecGUID={recordId}";
-                // The file name and ids go into the query string without escaping.
+                var queryString = $"fileName={Uri.EscapeDataString(fileName)}&fieldName={queryMapPictureField}&objectName={queryMapObjectId}&RecGUID={recordId}";
+                // The file name is escaped; the ids go into the query string as they are.
                 var uri = new Uri(ApiUrl, GetAuthenticatedQueryString("UploadFile", queryString));
 
                 using (HttpClient httpClient = new HttpClient())
@@ -1008,8 +1008,9 @@ namespace TelraLin.OutlookPlugin.CirrusData
             // Example: a UTC DateTime gives "2020-01-02 03:04:05Z"; an offset of -05:00 gives
             // "...-05:00", trimmed to "-05".
             var result = dateTime.ToString("yyyy-MM-dd HH:mm:ssK", CultureInfo.InvariantCulture);
-            // the host wants hours-only timezone offsets ("-05" vs "-05:00")
-            if (result.EndsWith(":00"))
+            // the host wants hours-only timezone offsets ("-05" vs "-05:00"); only a local time has
+            // an offset, an unspecified one ends with its seconds
+            if (dateTime.Kind == DateTimeKind.Local && result.EndsWith(":00"))
             {
                 result = result.Substring(0, result.Length - 3);
             }

@@ -65,13 +65,14 @@ namespace TelraLin.OutlookPlugin.EmailLinking
 
         private IList<FieldDescriptor> EmailFields
         {
-            // Field lists and the model are built once, on first use, and kept for the session.
+            // Field lists and the model are built once, on first use, and kept for the session; a
+            // model whose link object could not be read is built again on the next use.
             get { return _emailFields ?? (_emailFields = _api.GetObjectFields(EmailObjectName)); }
         }
 
         private LinkModel Model
         {
-            get { return _model ?? (_model = ResolveModel()); }
+            get { return _model != null && _model.JoinError == null ? _model : (_model = ResolveModel()); }
         }
 
         /// <summary>
@@ -115,8 +116,9 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                         model.JoinMultiLookups = MultiLookupNames(joinFields);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    model.JoinError = ex.Message;
                 }
             }
 
@@ -423,7 +425,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                 // is neither a parent nor a link object.
                 if (parent == null && !model.JoinAvailable)
                 {
-                    throw new InvalidOperationException(Properties.Resources.AddEmailJoinMissing);
+                    throw new InvalidOperationException(model.JoinMissing);
                 }
 
                 if (parent != null) { fields[model.ParentField] = parent.Id; }
@@ -449,7 +451,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                 // thrown above.
                 if (!model.JoinAvailable)
                 {
-                    result.Errors.Add(Describe(record) + ": " + Properties.Resources.AddEmailJoinMissing);
+                    result.Errors.Add(Describe(record) + ": " + model.JoinMissing);
                     continue;
                 }
 
@@ -956,6 +958,14 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             public bool HasJoinName;
 
             public bool JoinAvailable { get { return JoinObject != null; } }
+
+            /// <summary>Why the link object could not be read, when it could not.</summary>
+            public string JoinError;
+
+            public string JoinMissing
+            {
+                get { return JoinError == null ? Properties.Resources.AddEmailJoinMissing : Properties.Resources.AddEmailJoinMissing + " " + JoinError; }
+            }
 
             /// <summary>The multi-relationship lookup fields of the link object, passed on each insert into it.</summary>
             public List<string> JoinMultiLookups = new List<string>();

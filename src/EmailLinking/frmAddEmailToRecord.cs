@@ -362,7 +362,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             UseWaitCursor = busy;
             progress.Visible = busy;
             cboType.Enabled = !busy;
-            lstAttachments.Enabled = lstChosen.Enabled = !busy;
+            lstAttachments.Enabled = lstChosen.Enabled = lstResults.Enabled = !busy;
             btnRemove.Enabled = !busy && lstChosen.SelectedItems.Count > 0;
             UpdateOkButton(busy);
             lblStatus.Text = status ?? "";
@@ -370,7 +370,8 @@ namespace TelraLin.OutlookPlugin.EmailLinking
 
         private void UpdateOkButton(bool busy = false)
         {
-            btnOk.Enabled = !busy && _chosen.Count > 0;
+            // UseWaitCursor is SetBusy's state: a record chosen while busy leaves OK off.
+            btnOk.Enabled = !busy && !UseWaitCursor && _chosen.Count > 0;
             btnOk.Text = _chosen.Count > 0
                 ? string.Format(CultureInfo.CurrentCulture, Properties.Resources.AddEmailOkButtonCount, _chosen.Count)
                 : Properties.Resources.AddEmailOkButton;
@@ -552,6 +553,8 @@ namespace TelraLin.OutlookPlugin.EmailLinking
             if (target == null || term.Length < MinSearchLength)
             {
                 lstResults.Items.Clear();
+                progress.Visible = false;
+                lblStatus.Text = "";
                 return;
             }
             lblStatus.Text = Properties.Resources.AddEmailLoading;

@@ -169,6 +169,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 {
                   //не подходит - возвращаем ничего
                   Utils.ReleaseComObject(rdo);
+                  rdo = null;
                   result = null;
                 }
               }
@@ -185,8 +186,9 @@ namespace TelraLin.OutlookPlugin.SyncServices
         }
 
         // Clearing rdo stops the finally block from releasing the object that is being returned as
-        // result.
-        rdo = null;
+        // result; an item that is not returned is released there.
+        if (result != null)
+          rdo = null;
       }
       catch (COMException) //Redemption - по существу любая ошибка выдает COMException с кодом 0x8004010F
       {

@@ -332,7 +332,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 				if (tempFilePath == null)
 				{
 					// GetTempFileName creates an empty file; the ".jpg" name is a separate path,
-					// so only that path is written and deleted here.
+					// so both are deleted in Dispose.
 					tempFilePath = Path.GetTempFileName() + ".jpg";
 				}
 
@@ -348,6 +348,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 				try
 				{
 					File.Delete(tempFilePath);
+					File.Delete(Path.ChangeExtension(tempFilePath, null));
 				}
 				catch (IOException)
 				{

@@ -22,15 +22,14 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
         /// <summary>
         /// Falls back to the configured account-id field when no company object is set or no field
-        /// relates to it. FirstOrDefault can return null for a missing descriptor, and Fields is
-        /// the only null-guarded step.
+        /// relates to it.
         /// </summary>
         public string MapLocalAccountIdField(ObjectDescriptor[] remoteDescriptors)
         {
             if (!string.IsNullOrEmpty(MapCompanyObjectId))
             {
                 ObjectDescriptor companyDescriptor = remoteDescriptors.FirstOrDefault(t => t.ApiName == MapObjectData.MapObjectId);
-                FieldDescriptor? maybeMapCompanyField = companyDescriptor.Fields?.FirstOrDefault(f => f.IsRelatedTo(MapCompanyObjectId));
+                FieldDescriptor? maybeMapCompanyField = companyDescriptor.Fields?.Where(f => f.IsRelatedTo(MapCompanyObjectId)).Cast<FieldDescriptor?>().FirstOrDefault();
                 if (maybeMapCompanyField.HasValue)
                 {
                     return maybeMapCompanyField.Value.Name;
