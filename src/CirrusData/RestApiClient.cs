@@ -557,10 +557,10 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
                     // Example: bytes 1, 2, 255 give the body "[1,2,255]" including the surrounding
                     // quotes.
-                    StringBuilder str = new StringBuilder(data.Length * 3 + 100);
+                    StringBuilder body = new StringBuilder(data.Length * 3 + 100);
                     string separator = "";
-                    str.Append("\"");
-                    str.Append('[');
+                    body.Append("\"");
+                    body.Append('[');
                     foreach (var b in data)
                     {
                         if (string.IsNullOrEmpty(separator))
@@ -569,14 +569,14 @@ namespace TelraLin.OutlookPlugin.CirrusData
                         }
                         else
                         {
-                            str.Append(',');
+                            body.Append(',');
                         }
-                        str.Append(b.ToString("0", CultureInfo.InvariantCulture));
+                        body.Append(b.ToString("0", CultureInfo.InvariantCulture));
                     }
-                    str.Append(']');
-                    str.Append("\"");
+                    body.Append(']');
+                    body.Append("\"");
 
-                    using (var content = new StringContent(str.ToString(), Encoding.UTF8, "application/json"))
+                    using (var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json"))
                     {
                         // Result blocks until the upload completes; a 401 here is not retried and
                         // EnsureSuccessStatusCode throws HttpRequestException.
@@ -643,17 +643,17 @@ namespace TelraLin.OutlookPlugin.CirrusData
         {
             // Update and Delete always go as one batch; Insert and Upsert go as a batch only when
             // the object has an Outlook id field.
-            bool result = ModeUpdate.Update == modeUpdate || modeUpdate == ModeUpdate.Delete;
+            bool sendAsBatch = ModeUpdate.Update == modeUpdate || modeUpdate == ModeUpdate.Delete;
 
-            string fieldOutLook = null;
-            if (!result)
+            string outlookIdField = null;
+            if (!sendAsBatch)
             {
                 // With an Outlook id field the whole batch can be sent at once; records
                 // without an id get a generated one so responses can be paired.
                 if (HasOutlookIdField(mapObject.MapObjectId))
                 {
-                    fieldOutLook = FieldOutlookId;
-                    result = true;
+                    outlookIdField = FieldOutlookId;
+                    sendAsBatch = true;
                 }
 
                 // Ids are assigned only for Insert and Upsert, before either the batch or the
@@ -668,30 +668,30 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 }
             }
 
-            if (result)
+            if (sendAsBatch)
             {
-                return UpdateObjectsInner<T, TResponse>(mapObject, mapAddressData, folderType, modeUpdate, fieldOutLook, source);
+                return UpdateObjectsInner<T, TResponse>(mapObject, mapAddressData, folderType, modeUpdate, outlookIdField, source);
             }
             else
             {
-                List<TResponse> list = new List<TResponse>();
-                foreach (var tESource in source)
+                List<TResponse> responses = new List<TResponse>();
+                foreach (var sourceItem in source)
                 {
                     // Each record is sent on its own so its response pairs with it; a record with
                     // no response adds null to the list.
-                    TResponse response = UpdateObjectsInner<T, TResponse>(mapObject, mapAddressData, folderType, modeUpdate, fieldOutLook, new[] { tESource })?.FirstOrDefault();
+                    TResponse response = UpdateObjectsInner<T, TResponse>(mapObject, mapAddressData, folderType, modeUpdate, outlookIdField, new[] { sourceItem })?.FirstOrDefault();
 
                     if (response is ApiDataEntity res)
                     {
                         // PairedId records the local id sent with the request so the caller can
                         // match the new remote record to its source.
-                        res.PairedId = (tESource as ApiDataEntity)?.Id;
+                        res.PairedId = (sourceItem as ApiDataEntity)?.Id;
                     }
 
-                    list.Add(response);
+                    responses.Add(response);
                 }
 
-                return list.ToArray();
+                return responses.ToArray();
             }
         }
 
