@@ -817,7 +817,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
             {
                 // This flag is true for every mode except Insert, so the id is sent for update,
                 // upsert and delete but not for insert.
-                bool isInsert = !(modeUpdate == ModeUpdate.Insert);
+                bool isNotInsert = !(modeUpdate == ModeUpdate.Insert);
                 bool isDelete = modeUpdate == ModeUpdate.Delete;
 
                 ObjectDescriptor? apiObjectDescriptor = ClassFactory.Instance?.UserSettingsLoader?.Settings?.RemoteDescriptors?.FirstOrDefault(d => d.ApiName == mapObjectData.MapObjectId);
@@ -843,12 +843,12 @@ namespace TelraLin.OutlookPlugin.CirrusData
                     // Delete rows carry only the record id; mapped data fields are not serialized.
                     if (!isDelete)
                     {
-                        HashSet<string> hashSetCsFieldsSet = new HashSet<string>();
+                        HashSet<string> csFieldsAdded = new HashSet<string>();
                         foreach (var csMatch in fieldMatchList)
                         {
                             // When several mappings target the same remote field, the first one
                             // wins.
-                            if (!hashSetCsFieldsSet.Add(csMatch.FieldInTelraLin))
+                            if (!csFieldsAdded.Add(csMatch.FieldInTelraLin))
                             {
                                 // stop if TelraLin Field already added (simple version, non-dictionary)
                                 continue;
@@ -875,16 +875,16 @@ namespace TelraLin.OutlookPlugin.CirrusData
                         if (dataItem is ContactData cd)
                         {
                             var accountFields = AccountAndAddress(cd);
-                            foreach (var csMatch in accountFields)
+                            foreach (var accountField in accountFields)
                             {
-                                if (!string.IsNullOrEmpty(csMatch.Key))
+                                if (!string.IsNullOrEmpty(accountField.Key))
                                 {
-                                    AddFieldValue(rowFields, csMatch.Key, csMatch.Value);
+                                    AddFieldValue(rowFields, accountField.Key, accountField.Value);
                                 }
                             }
                         }
                     }
-                    if (isDelete || isInsert)
+                    if (isDelete || isNotInsert)
                     {
                         // no record id is sent for newly created entities;
                         // skip sending RecGUID if it's empty
