@@ -1026,13 +1026,13 @@ namespace TelraLin.OutlookPlugin.CirrusData
         {
             private readonly XmlDocument doc = new XmlDocument();
             private readonly XmlNamespaceManager nsManager;
-            public const string NamespaceSuffix = "ns";
+            public const string NamespacePrefix = "ns";
 
             public XmlParser(string rawXml)
             {
                 doc.LoadXml(rawXml);
                 nsManager = new XmlNamespaceManager(doc.NameTable);
-                nsManager.AddNamespace(NamespaceSuffix, "http://schemas.datacontract.org/2004/07/TelraLin.MetaModel");
+                nsManager.AddNamespace(NamespacePrefix, "http://schemas.datacontract.org/2004/07/TelraLin.MetaModel");
             }
             public XmlElement Root
             {
@@ -1150,13 +1150,13 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
             private void AddField(FieldMatch fieldInfo)
             {
-                PropertyInfo pi = DataCache.GetPropertyInfo(fieldInfo.FieldInOutlook);
-                AddField(fieldInfo.FieldInTelraLin, pi);
+                PropertyInfo propertyInfo = DataCache.GetPropertyInfo(fieldInfo.FieldInOutlook);
+                AddField(fieldInfo.FieldInTelraLin, propertyInfo);
                 // When several remote fields map to one local property, the first mapping is kept
                 // for the reverse lookup.
-                if (!csIdByLocalProperty.ContainsKey(pi.Name))
+                if (!csIdByLocalProperty.ContainsKey(propertyInfo.Name))
                 {
-                    csIdByLocalProperty.Add(pi.Name, fieldInfo.FieldInTelraLin);
+                    csIdByLocalProperty.Add(propertyInfo.Name, fieldInfo.FieldInTelraLin);
                 }
             }
             #endregion
@@ -1180,8 +1180,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 {
                     return NoProperties;
                 }
-                var propertyInfoList = byCsId[remoteField];
-                return propertyInfoList;
+                return byCsId[remoteField];
             }
 
             private static IEnumerable<PropertyInfo> NoProperties
