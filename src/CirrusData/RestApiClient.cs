@@ -1396,13 +1396,13 @@ namespace TelraLin.OutlookPlugin.CirrusData
         {
             string sessionUserName = _preferenceStorage.UserEmail;
 
-            string looked = null;
+            string lookedUpName = null;
             // Only numeric ids are looked up; other ids go straight to the stored name.
             if (long.TryParse(privateId, NumberStyles.None, CultureInfo.InvariantCulture, out long id))
             {
                 try
                 {
-                    looked = GetUserNameById(id);
+                    lookedUpName = GetUserNameById(id);
                 }
                 catch (Exception ex)
                 {
@@ -1410,11 +1410,11 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 }
             }
 
-            if (!string.IsNullOrEmpty(looked))
+            if (!string.IsNullOrEmpty(lookedUpName))
             {
                 // When the looked-up name matches the stored one apart from case, the stored
                 // spelling is kept.
-                return string.Equals(looked, sessionUserName, StringComparison.OrdinalIgnoreCase) ? sessionUserName : looked;
+                return string.Equals(lookedUpName, sessionUserName, StringComparison.OrdinalIgnoreCase) ? sessionUserName : lookedUpName;
             }
             return string.IsNullOrEmpty(sessionUserName) ? privateId : sessionUserName;
         }
@@ -1498,12 +1498,12 @@ namespace TelraLin.OutlookPlugin.CirrusData
         public ContactData LookupContact(string id, MapObjectData objectData, ContactData contactData, SnapshotScope snapshotScope)
         {
             SelectHelper selectHelper = CreateSelectHelperContact(objectData);
-            var contactData2 = LookupMatch(id,selectHelper,contactData, snapshotScope);
-            if (contactData2 == null)
+            var matchedContact = LookupMatch(id,selectHelper,contactData, snapshotScope);
+            if (matchedContact == null)
             {
                 return null;
             }
-            var snapshot = ProcessContactSnapshot(AsEnumerable(contactData2));
+            var snapshot = ProcessContactSnapshot(AsEnumerable(matchedContact));
             return snapshot.First();
         }
 
@@ -1517,7 +1517,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 contactAnchor = ClassFactory.Instance.DbRemoteId.GetLastAnchor(FolderType.Contacts);
                 if (contactAnchor != null)
                 {
-                    where = ConcatenateWhere(@where, FieldModificationDate + ">" + ToSqlCriteria(contactAnchor.Value.ToLocalTime().AddSeconds(-1)));
+                    where = ConcatenateWhere(where, FieldModificationDate + ">" + ToSqlCriteria(contactAnchor.Value.ToLocalTime().AddSeconds(-1)));
                 }
             }
             // The start time is taken before the query so the stored anchor never passes the
@@ -1590,9 +1590,9 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 // come out in a different order from the snapshot.
                 if (delayed)
                 {
-                    foreach(var company in collectCompanies.Dispatch(false))
+                    foreach(var resolvedContact in collectCompanies.Dispatch(false))
                     {
-                        yield return company;
+                        yield return resolvedContact;
                     }
                 }
                 else
@@ -1604,9 +1604,9 @@ namespace TelraLin.OutlookPlugin.CirrusData
             // fewer than AccountBatchSize ids were collected.
             if (collectCompanies != null)
             {
-                foreach (var company in collectCompanies.Dispatch(true))
+                foreach (var resolvedContact in collectCompanies.Dispatch(true))
                 {
-                    yield return company;
+                    yield return resolvedContact;
                 }
             }
         }
@@ -1658,12 +1658,12 @@ namespace TelraLin.OutlookPlugin.CirrusData
             if (count > 0)
             {
                 var parser = new XmlParser(ExecuteSelectQuery(sb.ToString()));
-                foreach (XmlElement contactNode in parser.Root.SelectNodes(tableName))
+                foreach (XmlElement recordNode in parser.Root.SelectNodes(tableName))
                 {
-                    var id = contactNode.SelectSingleNode(FieldObjectId)?.InnerText;
+                    var id = recordNode.SelectSingleNode(FieldObjectId)?.InnerText;
                     if (!string.IsNullOrEmpty(id))
                     {
-                        var recordFieldValue = contactNode.SelectSingleNode(fieldName)?.InnerText;
+                        var recordFieldValue = recordNode.SelectSingleNode(fieldName)?.InnerText;
                         if (!string.IsNullOrEmpty(recordFieldValue))
                         {
                             output[id] = recordFieldValue;
@@ -1677,8 +1677,8 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
         private string GetFieldValue(string tableName, string recordId, string fieldName, string additionalWhere)
         {
-            var str = $"Select {fieldName} from {tableName} where {ConcatenateWhere(additionalWhere, GetMatchById(FieldObjectId, recordId))}";
-            var parser = new XmlParser(ExecuteSelectQuery(str));
+            var selectQuery = $"Select {fieldName} from {tableName} where {ConcatenateWhere(additionalWhere, GetMatchById(FieldObjectId, recordId))}";
+            var parser = new XmlParser(ExecuteSelectQuery(selectQuery));
             return parser.Root.SelectSingleNode(tableName + "/" + fieldName)?.InnerText;
         }
 
@@ -1839,7 +1839,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
             return serverResponse;
         }
 
-        private IEnumerable<T> GetSnapshot<T>(SelectHelper selectHelper, string @where) where T : class, new()
+        private IEnumerable<T> GetSnapshot<T>(SelectHelper selectHelper, string where) where T : class, new()
         {
             var columnsCommaSeparated = string.Join(",", selectHelper.AllRemoteFields);
             var remoteObjectName = selectHelper.ObjectData.MapObjectId;
