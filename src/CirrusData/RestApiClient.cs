@@ -1719,17 +1719,17 @@ namespace TelraLin.OutlookPlugin.CirrusData
         /// </summary>
         private static string FixTrailTimezone(Match match)
         {
-            string tz_s = match.Groups["tz_s"].Value;
-            if (string.IsNullOrWhiteSpace(tz_s))
+            string sign = match.Groups["tz_s"].Value;
+            if (string.IsNullOrWhiteSpace(sign))
             {
-                tz_s = "+";
+                sign = "+";
             }
-            string tz_m = match.Groups["tz_m"].Value;
-            if (string.IsNullOrEmpty(tz_m))
+            string minutes = match.Groups["tz_m"].Value;
+            if (string.IsNullOrEmpty(minutes))
             {
-                tz_m = ":00";
+                minutes = ":00";
             }
-            return tz_s + match.Groups["tz"].Value + tz_m;
+            return sign + match.Groups["tz"].Value + minutes;
         }
 
         private static IEnumerable<T> ParseDataResponse<T>(string serverResponse, SelectHelper selectHelper) where T : class, new()
@@ -1737,15 +1737,15 @@ namespace TelraLin.OutlookPlugin.CirrusData
             ClassFactory.Instance.Logger.WriteDebugLog($"Parsing api response of {serverResponse.Length:#,##0} chars/{typeof(T).FullName}/{serverResponse.Substring(0, Math.Min(100, serverResponse.Length))}");
             var parser = new XmlParser(serverResponse);
             
-            foreach (XmlElement contactNode in parser.Root.SelectNodes(selectHelper.ObjectData.MapObjectId))
+            foreach (XmlElement recordNode in parser.Root.SelectNodes(selectHelper.ObjectData.MapObjectId))
             {
                 var data = new T();
                 IUpdateResponse updateResponse = data as IUpdateResponse;
 
-                foreach (XmlElement contactNodeChild in contactNode.ChildNodes)
+                foreach (XmlElement fieldNode in recordNode.ChildNodes)
                 {
                     bool parsed = false;
-                    switch (contactNodeChild.Name)
+                    switch (fieldNode.Name)
                     {
                         // Success and ErrorMessage are read only into response types that
                         // implement IUpdateResponse; for others these elements fall through to the
@@ -1753,14 +1753,14 @@ namespace TelraLin.OutlookPlugin.CirrusData
                         case "Success":
                             if (updateResponse != null)
                             {
-                                updateResponse.Success = string.Equals(contactNodeChild.InnerText, "TRUE", StringComparison.OrdinalIgnoreCase);
+                                updateResponse.Success = string.Equals(fieldNode.InnerText, "TRUE", StringComparison.OrdinalIgnoreCase);
                                 parsed = true;
                             }
                             break;
                         case "ErrorMessage":
                             if (updateResponse != null)
                             {
-                                updateResponse.ErrorMessage = contactNodeChild.InnerText;
+                                updateResponse.ErrorMessage = fieldNode.InnerText;
                                 parsed = true;
                             }
                             break;
@@ -1769,9 +1769,9 @@ namespace TelraLin.OutlookPlugin.CirrusData
                     if (!parsed)
                     {
 
-                        foreach (var property in selectHelper.GetProperties(contactNodeChild.Name))
+                        foreach (var property in selectHelper.GetProperties(fieldNode.Name))
                         {
-                            var strValue = contactNodeChild.InnerText;
+                            var strValue = fieldNode.InnerText;
                             try
                             {
                                 // Blank text sets string properties to that blank text and leaves
@@ -1853,7 +1853,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                 }
                 var whereClause = string.IsNullOrEmpty(where) ? "" : " where " + where;
 
-                var soqlSelect = $"Select {columnsCommaSeparated} from {remoteObjectName}{whereClause}";
+                var selectStatement = $"Select {columnsCommaSeparated} from {remoteObjectName}{whereClause}";
                 
 
                 int totalRecords = 0;
@@ -1866,7 +1866,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                     // Pages are fetched with OFFSET equal to the number of records already
                     // yielded; the loop ends when a page adds no records. With
                     // EnableOffsetFunctionality off, only the first page is read.
-                    var query = soqlSelect;
+                    var query = selectStatement;
                     if (totalRecords > 0)
                     {
                         // further pages via OFFSET
