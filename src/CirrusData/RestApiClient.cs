@@ -1901,9 +1901,8 @@ namespace TelraLin.OutlookPlugin.CirrusData
         {
 
             var formattedDate = SerializeDate(value,false);
-            var result = ToSqlCriteria(formattedDate);
 
-            return result;
+            return ToSqlCriteria(formattedDate);
         }
 
         private static string ConcatenateWhere(string where1, string where2, string where3)
@@ -1928,7 +1927,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
         {
             try
             {
-                string str = null;
+                string keyWhere = null;
                 foreach (var item in helper.ObjectData.KeyFields.Where(fm => fm.IsFullMatch))
                 {
                     string fieldName = item.FieldInTelraLin;
@@ -1955,10 +1954,10 @@ namespace TelraLin.OutlookPlugin.CirrusData
                         // boxed type throws here and is logged as a null result.
                         valueCriteria = ToSqlCriteria((ulong)value);
                     }
-                    str = ConcatenateWhere(str, ProcessReservedWord(fieldName) + "=" + valueCriteria);
+                    keyWhere = ConcatenateWhere(keyWhere, ProcessReservedWord(fieldName) + "=" + valueCriteria);
                 }
 
-                return str;
+                return keyWhere;
             }
             catch (Exception ex)
             {
@@ -1999,10 +1998,10 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
             if (match == null && data != null)
             {
-                string w = GetKeyWhere(selectHelper, data);
-                if (!string.IsNullOrEmpty(w))
+                string keyWhere = GetKeyWhere(selectHelper, data);
+                if (!string.IsNullOrEmpty(keyWhere))
                 {
-                    match = GetSnapshot<T>(selectHelper, ConcatenateWhere(GetOwnedWhere(snapshotScope), w))
+                    match = GetSnapshot<T>(selectHelper, ConcatenateWhere(GetOwnedWhere(snapshotScope), keyWhere))
                             .FirstOrDefault();
                 }
             }
@@ -2309,8 +2308,8 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
         public IEnumerable<ContactData> GetDeletedContacts(MapObjectData objectData, SnapshotScope snapshotScope)
         {
-            string w = ConcatenateWhere(GetOwnedWhere(snapshotScope), DeletedWhere);
-            return GetSnapshot<ContactData>(CreateSelectHelperContact(objectData), w);
+            string where = ConcatenateWhere(GetOwnedWhere(snapshotScope), DeletedWhere);
+            return GetSnapshot<ContactData>(CreateSelectHelperContact(objectData), where);
         }
 
         // Records deleted within the last ApiDaysDeletedQuery days.
@@ -2319,8 +2318,8 @@ namespace TelraLin.OutlookPlugin.CirrusData
 
         public IEnumerable<EventData> GetDeletedEvents(MapObjectData objectData, SnapshotScope snapshotScope)
         {
-            string w = ConcatenateWhere(GetOwnedWhere(GetEventsSnapshotScope(snapshotScope)), DeletedWhere);
-            return GetSnapshot<EventData>(CreateSelectHelperEvents(objectData), w);
+            string where = ConcatenateWhere(GetOwnedWhere(GetEventsSnapshotScope(snapshotScope)), DeletedWhere);
+            return GetSnapshot<EventData>(CreateSelectHelperEvents(objectData), where);
         }
         #endregion
 
@@ -2382,10 +2381,10 @@ namespace TelraLin.OutlookPlugin.CirrusData
                     {
                         // Ids the server did not return map to an empty name, which is also cached
                         // so those companies are not looked up again.
-                        string cnValue = values.ContainsKey(c.CompanyId) ? values[c.CompanyId] : "";
+                        string companyName = values.ContainsKey(c.CompanyId) ? values[c.CompanyId] : "";
                         // deliver present and missing results, remember them for other contacts
-                        _companyNames[c.CompanyId] = cnValue;
-                        c.CompanyName = cnValue;
+                        _companyNames[c.CompanyId] = companyName;
+                        c.CompanyName = companyName;
                         yield return c;
                     }
                 }
