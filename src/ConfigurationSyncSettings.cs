@@ -102,10 +102,10 @@ namespace TelraLin.OutlookPlugin
 
         private void SetHelpTexts()
         {
-            string folderName = Settings.Default.OutlookCategoryName;
+            string categoryName = Settings.Default.OutlookCategoryName;
 
-            chkSyncToCategory.Text = string.Format(CultureInfo.CurrentCulture, Resources.SyncCategoryOption, folderName);
-            helpTips.SetToolTip(chkSyncToCategory, string.Format(CultureInfo.CurrentCulture, Resources.SyncCategoryHelp, folderName));
+            chkSyncToCategory.Text = string.Format(CultureInfo.CurrentCulture, Resources.SyncCategoryOption, categoryName);
+            helpTips.SetToolTip(chkSyncToCategory, string.Format(CultureInfo.CurrentCulture, Resources.SyncCategoryHelp, categoryName));
             helpTips.SetToolTip(cmbSyncDirection, Resources.SyncDirectionHelp);
             helpTips.SetToolTip(lblSyncDirection, Resources.SyncDirectionHelp);
             helpTips.SetToolTip(cmbConflictBehavior, Resources.SyncConflictHelp);
@@ -299,30 +299,30 @@ namespace TelraLin.OutlookPlugin
                 // The flag is inverted here. For contacts (a unique key is required) the extra key
                 // rows are hidden and the warning is shown. For calendars all three key rows are
                 // shown.
-                bool uniqueKeyFields = !UniqueKeyField;
-                lblUniqueKeyWarning.Visible = !uniqueKeyFields;
+                bool showExtraKeyRows = !UniqueKeyField;
+                lblUniqueKeyWarning.Visible = !showExtraKeyRows;
 
                 // Skip(1) leaves out the first key row, which is always visible.
-                foreach (var all in KeyFieldsCombos.Skip(1))
+                foreach (var row in KeyFieldsCombos.Skip(1))
                 {
-                    all.SetVisible(uniqueKeyFields);
+                    row.SetVisible(showExtraKeyRows);
                 }
 
                 var first = KeyFieldsCombos.First();
 
                 first.SetVisible(defaultState);
 
-                foreach (var all in NormalFieldsCombos)
+                foreach (var row in NormalFieldsCombos)
                 {
-                    all.SetVisible(defaultState);
+                    row.SetVisible(defaultState);
                 }
             }
             else
             {
                 // This branch never runs, because defaultState is a constant true.
-                foreach (var all in NormalFieldsCombos.Union(KeyFieldsCombos))
+                foreach (var row in NormalFieldsCombos.Union(KeyFieldsCombos))
                 {
-                    all.SetVisible(false);
+                    row.SetVisible(false);
                 }
 
                 lblUniqueKeyWarning.Visible = false;
