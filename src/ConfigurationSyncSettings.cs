@@ -406,14 +406,14 @@ namespace TelraLin.OutlookPlugin
             // Filtering out deleted fields
             for (int n = 0; n < _objectDescriptors.Length; n++)
             {
-                var obj = _objectDescriptors[n];
+                var descriptor = _objectDescriptors[n];
                 // Deleted fields are removed once here, so every later lookup of the descriptor
                 // sees only live fields.
-                var filteredFields = obj.Fields.Where(f => !f.IsDeleted).ToArray();
-                if (filteredFields.Length < obj.Fields.Length)
+                var filteredFields = descriptor.Fields.Where(f => !f.IsDeleted).ToArray();
+                if (filteredFields.Length < descriptor.Fields.Length)
                 {
-                    obj.Fields = filteredFields;
-                    _objectDescriptors[n] = obj;
+                    descriptor.Fields = filteredFields;
+                    _objectDescriptors[n] = descriptor;
                 }
             }
 
@@ -446,29 +446,29 @@ namespace TelraLin.OutlookPlugin
                 syncWindowStart = cmbSyncWindowStart.SetValue(syncParameters.Settings.SyncWindowStart);
                 syncWindowEnd = cmbSyncWindowEnd.SetValue(syncParameters.Settings.SyncWindowEnd);
 
-                string item = syncParameters.MapObjectData.MapObjectId;
+                string mapObjectId = syncParameters.MapObjectData.MapObjectId;
 
                 // Contacts need a CRM object with at least one field usable as a sync name.
                 // Calendars accept every object.
                 var filteredDescriptors = UniqueKeyField ? ObjectsWithUniqueEditableField() : _objectDescriptors;
 
                 // Without a saved object, the configured default for the item type is used.
-                if (string.IsNullOrEmpty(item))
+                if (string.IsNullOrEmpty(mapObjectId))
                 {
                     switch (ItemType)
                     {
                         case FolderType.Contacts:
-                            item = Settings.Default.DefaultMapObjectIdContacts;
+                            mapObjectId = Settings.Default.DefaultMapObjectIdContacts;
                             break;
                         case FolderType.Calendar:
-                            item = Settings.Default.DefaultMapObjectIdEvents;
+                            mapObjectId = Settings.Default.DefaultMapObjectIdEvents;
                             break;
                     }
                 }
 
                 // Objects are listed by label and identified by ApiName.
                 mapObject = cmbMapObject.SetValue(
-                    item,
+                    mapObjectId,
                     filteredDescriptors.OrderBy(d => d.Label),
                     d => d.ApiName);
 
