@@ -649,15 +649,15 @@ namespace TelraLin.OutlookPlugin
             {
                 foreach (var m in pairs)
                 {
-                    var item = new FieldMatch
+                    var match = new FieldMatch
                     {
                         FieldInTelraLin = m.CS.Accessor.Value,
                         FieldInOutlook = m.Outlook.Accessor.Value,
                     };
                     // HasData decides which rows are collected. Rows without data are not saved.
-                    if (item.HasData)
+                    if (match.HasData)
                     {
-                        yield return Tuple.Create(m, item);
+                        yield return Tuple.Create(m, match);
                     }
                 }
             }
@@ -668,7 +668,7 @@ namespace TelraLin.OutlookPlugin
         /// instead.
         /// </summary>
         private string GetLabel(IEnumerable<IFieldDescriptor> fieldData, string fieldName) =>
-            fieldData?.Where(f => string.Equals(f.Name, fieldName, StringComparison.OrdinalIgnoreCase)).Select(f => f.Label).FirstOrDefault() is string label1 && !string.IsNullOrEmpty(label1) ? label1 : fieldName;
+            fieldData?.Where(f => string.Equals(f.Name, fieldName, StringComparison.OrdinalIgnoreCase)).Select(f => f.Label).FirstOrDefault() is string label && !string.IsNullOrEmpty(label) ? label : fieldName;
 
         /// <summary>
         /// This records one direction of the mapping. With isOutlook true the key is the Outlook
@@ -679,10 +679,10 @@ namespace TelraLin.OutlookPlugin
         private bool EnsureUniqueMatch(IDictionary<string, string> trackMatches, Tuple<ComboAccessorPair, FieldMatch> fieldMatch, bool isOutlook, bool showUiError)
         {
             var fieldInOutlook = fieldMatch.Item2.FieldInOutlook;
-            var fieldInCirrus = fieldMatch.Item2.FieldInTelraLin;
+            var fieldInTelraLin = fieldMatch.Item2.FieldInTelraLin;
 
-            string key = isOutlook ? fieldInOutlook : fieldInCirrus;
-            string value = !isOutlook ? fieldInOutlook : fieldInCirrus;
+            string key = isOutlook ? fieldInOutlook : fieldInTelraLin;
+            string value = !isOutlook ? fieldInOutlook : fieldInTelraLin;
 
             // The first value seen for a key becomes the reference that later rows are compared
             // against.
