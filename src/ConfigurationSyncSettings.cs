@@ -858,10 +858,10 @@ namespace TelraLin.OutlookPlugin
 
         public SyncParameters CollectValue(bool uiShowError)
         {
-            var matches = CollectMatches(keyPairs).ToArray();
+            var keyMatches = CollectMatches(keyPairs).ToArray();
             // At least one key row must map both sides, because records are matched on key fields.
             // Half-filled key rows are not enough to pass this check.
-            if (!matches.Any(m => m.Item2.IsFullMatch))
+            if (!keyMatches.Any(m => m.Item2.IsFullMatch))
             {
                 if (uiShowError)
                 {
@@ -877,8 +877,8 @@ namespace TelraLin.OutlookPlugin
                 // Calendar items need both dates mapped. The check uses the property names
                 // "StartDate" and "EndDate" as they appear in the Outlook field values. Unlike the
                 // other checks, this error is shown even when uiShowError is false.
-                if (!matches.Any(m => m.Item2.FieldInOutlook == "StartDate" && m.Item2.IsFullMatch) ||
-                    !matches.Any(m => m.Item2.FieldInOutlook == "EndDate" && m.Item2.IsFullMatch))
+                if (!keyMatches.Any(m => m.Item2.FieldInOutlook == "StartDate" && m.Item2.IsFullMatch) ||
+                    !keyMatches.Any(m => m.Item2.FieldInOutlook == "EndDate" && m.Item2.IsFullMatch))
                 {
                     ShowError(Resources.MustMapStartAndEndFields);
                     return null;
@@ -902,10 +902,10 @@ namespace TelraLin.OutlookPlugin
                     .Select(f => f.Name)
                 : new string[] { });
 
-            var matchesKeys = CollectMatches(fieldPairs).ToArray();
+            var dataMatches = CollectMatches(fieldPairs).ToArray();
             // Type checks run before the uniqueness checks. A row with a wrong type is reported
             // first, and its CRM combo is focused and opened.
-            var invalidMatch = FindInconsistentDataTypes(matches.Union(matchesKeys), OrderedPropertiesCache.GetDataCache(ItemType), fields, uiShowError);
+            var invalidMatch = FindInconsistentDataTypes(keyMatches.Union(dataMatches), OrderedPropertiesCache.GetDataCache(ItemType), fields, uiShowError);
             if (invalidMatch.HasValue)
             {
                 if (uiShowError)
@@ -916,16 +916,16 @@ namespace TelraLin.OutlookPlugin
                 return null;
             }
 
-            var trackMatchesKeys = new Dictionary<string, string>();
-            var trackMatchesField = new Dictionary<string, string>();
-            foreach (var fieldMatch in matches.Union(matchesKeys).Where(c => c.Item2.IsFullMatch))
+            var matchesByOutlookField = new Dictionary<string, string>();
+            var matchesByTelraLinField = new Dictionary<string, string>();
+            foreach (var fieldMatch in keyMatches.Union(dataMatches).Where(c => c.Item2.IsFullMatch))
             {
                 // When data flows from the CRM into Outlook, each Outlook field may have only one
                 // CRM source. When data flows the other way, each CRM field may have only one
                 // Outlook source. Two-way sync checks both.
                 if (syncDirectionValue == SyncDirection.BothWays || syncDirectionValue == SyncDirection.TelraLinToOutlook)
                 {
-                    if (!EnsureUniqueMatch(trackMatchesKeys, fieldMatch, true, uiShowError))
+                    if (!EnsureUniqueMatch(matchesByOutlookField, fieldMatch, true, uiShowError))
                     {
                         return null;
                     }
@@ -933,7 +933,7 @@ namespace TelraLin.OutlookPlugin
 
                 if (syncDirectionValue == SyncDirection.BothWays || syncDirectionValue == SyncDirection.OutlookToTelraLin)
                 {
-                    if (!EnsureUniqueMatch(trackMatchesField, fieldMatch, false, uiShowError))
+                    if (!EnsureUniqueMatch(matchesByTelraLinField, fieldMatch, false, uiShowError))
                     {
                         return null;
                     }
@@ -948,10 +948,10 @@ namespace TelraLin.OutlookPlugin
             {
                 if (syncDirectionValue == SyncDirection.BothWays || syncDirectionValue == SyncDirection.OutlookToTelraLin)
                 {
-                    // The picture and address checks share trackMatchesField with the row checks.
+                    // The picture and address checks share matchesByTelraLinField with the row checks.
                     // A CRM field already fed from a mapped row cannot also receive the picture or
                     // an address part.
-                    if (!EnsureUniqueMatchByProxy(trackMatchesField, pictureFieldObject))
+                    if (!EnsureUniqueMatchByProxy(matchesByTelraLinField, pictureFieldObject))
                     {
                         return null;
                     }
@@ -966,7 +966,7 @@ namespace TelraLin.OutlookPlugin
                 {
                     if (
                         !EnsureUniqueMatchByProxyForAll(
-                            trackMatchesField,
+                            matchesByTelraLinField,
                             addressStreet,
                             addressCity,
                             addressState,
@@ -1000,8 +1000,8 @@ namespace TelraLin.OutlookPlugin
                 {
                     // This re-checks the relation at save time, since the map object may have
                     // changed after the company object was chosen.
-                    bool allRelated = fields.Any(f => f.IsRelatedTo(companyTable));
-                    if (!allRelated)
+                    bool isRelated = fields.Any(f => f.IsRelatedTo(companyTable));
+                    if (!isRelated)
                     {
                         string error = Resources.TablesNotRelated;
                         var company = (from o in _objectDescriptors where o.ApiName == companyTable select o).FirstOrDefault();
@@ -1039,8 +1039,8 @@ namespace TelraLin.OutlookPlugin
                 MapObjectData = new MapObjectData
                 {
                     MapObjectId = objectId,
-                    DataFields = matchesKeys.Select(m => m.Item2).ToArray(),
-                    KeyFields = matches.Select(m => m.Item2).ToArray()
+                    DataFields = dataMatches.Select(m => m.Item2).ToArray(),
+                    KeyFields = keyMatches.Select(m => m.Item2).ToArray()
                 },
                 MapCompanyObjectId = IsCompanyVisible ? companyObject?.Value : null,
                 MapCompanyField = IsCompanyVisible ? companyFieldObject?.Value : null,
