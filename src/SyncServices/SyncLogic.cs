@@ -50,8 +50,8 @@ namespace TelraLin.OutlookPlugin.SyncServices
         /// </summary>
         private static void DisposeHash(Dictionary<string, IDataWrapper<T>> hash)
         {
-            foreach (var obj in hash.Values)
-                obj.Dispose();
+            foreach (var wrapper in hash.Values)
+                wrapper.Dispose();
             hash.Clear();
         }
 
@@ -89,16 +89,16 @@ namespace TelraLin.OutlookPlugin.SyncServices
         {
             // If a duplicate id makes Add throw, the wrapper that was not stored is disposed here.
             // Wrappers already stored stay in hashApi until Dispose is called.
-            foreach (var arr in _apiSide.GetSnapshot())
+            foreach (var wrapper in _apiSide.GetSnapshot())
             {
                 try
                 {
-                    hashApi.Add(arr.Id, arr);
+                    hashApi.Add(wrapper.Id, wrapper);
                     IncreaseDownloadedApiObjectsCount();
                 }
                 catch
                 {
-                    arr.Dispose();
+                    wrapper.Dispose();
                     throw;
                 }
             }
@@ -109,16 +109,16 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
         public void CacheDeletedApiData()
         {
-            foreach (var arr in _deletedOnApi.GetDeleted())
+            foreach (var wrapper in _deletedOnApi.GetDeleted())
             {
                 try
                 {
-                    hashDeletedApi.Add(arr.Id, arr);
+                    hashDeletedApi.Add(wrapper.Id, wrapper);
                     IncreaseDownloadedApiObjectsCount();
                 }
                 catch
                 {
-                    arr.Dispose();
+                    wrapper.Dispose();
                     throw;
                 }
             }
@@ -250,9 +250,9 @@ namespace TelraLin.OutlookPlugin.SyncServices
         /// </summary>
         private bool IsConflictSyncDirection(SyncDirection syncDirection)
         {
-            var conflict = syncParameters.Settings.SyncDirection;
-            return conflict == syncDirection
-                || conflict == SyncDirection.BothWays && ConflictSyncDirection == syncDirection;
+            var configured = syncParameters.Settings.SyncDirection;
+            return configured == syncDirection
+                || configured == SyncDirection.BothWays && ConflictSyncDirection == syncDirection;
         }
 
         private void PreInitialize()
@@ -736,41 +736,41 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
                 if (dir.HasValue)
                 {
-                    SyncDirection conflict = syncParameters.Settings.SyncDirection;
+                    SyncDirection targetDirection = syncParameters.Settings.SyncDirection;
                     bool process;
 
                     // In BothWays mode a one-sided change is applied in the direction it occurred.
                     // A change on both sides follows the conflict policy, and an invalid policy
                     // skips the item. In a one-way mode, only changes in that direction or
                     // conflicts are applied.
-                    if (conflict == SyncDirection.BothWays)
+                    if (targetDirection == SyncDirection.BothWays)
                     {
                         process = true;
                         if (dir == SyncDirection.BothWays)
                         {
                             var resolve = ConflictSyncDirection;
                             if (resolve.HasValue)
-                                conflict = resolve.Value;
+                                targetDirection = resolve.Value;
                             else
                                 process = false;
                         }
                         else
                         {
-                            conflict = dir.Value;
+                            targetDirection = dir.Value;
                         }
                     }
                     else
                     {
-                        process = (dir == SyncDirection.BothWays || dir == conflict);
+                        process = (dir == SyncDirection.BothWays || dir == targetDirection);
                         if (!process)
                         {
-                            Logger.WriteDebugLog(string.Format("Prescribed sync direction is {0} but the change was detected in {1}. Ignoring the item.", conflict, dir));
+                            Logger.WriteDebugLog(string.Format("Prescribed sync direction is {0} but the change was detected in {1}. Ignoring the item.", targetDirection, dir));
                         }
                     }
 
                     if (process)
                     {
-                        switch (conflict)
+                        switch (targetDirection)
                         {
                             case SyncDirection.OutlookToTelraLin:
                                 Logger.WriteDebugLog("Sending as an update to TelraLin API.");
@@ -836,11 +836,11 @@ namespace TelraLin.OutlookPlugin.SyncServices
             {
                 // An item whose key field is null or whitespace-only is reported as failed and not
                 // sent. The key check runs before the custom verification.
-                var nullInvalidValue = FindNullField(keyFields);
+                var emptyKeyField = FindNullField(keyFields);
 
                 string verificationResult = null;
-                if (nullInvalidValue != null)
-                    verificationResult = "Empty: " + nullInvalidValue.Name;
+                if (emptyKeyField != null)
+                    verificationResult = "Empty: " + emptyKeyField.Name;
                 else
                     verificationResult = OutlookItemVerification?.Invoke(outlookItem.Data);
 
@@ -905,17 +905,17 @@ namespace TelraLin.OutlookPlugin.SyncServices
                     // skips them.
                     if (processedServerSideIds.Add(apiItem.Id))
                     {
-                        var syncRecords = _remoteId.GetOutlookEntryId(syncParameters.FolderType, apiItem.Id);
+                        var syncMapping = _remoteId.GetOutlookEntryId(syncParameters.FolderType, apiItem.Id);
 
-                        bool hasChanged, checkModified = false;
-                        if (!syncRecords.HasValue)
+                        bool hasChanged, reimportIfMissing = false;
+                        if (!syncMapping.HasValue)
                         {
                             Logger.WriteDebugLog("Item " + apiItem.Id + " will be imported because it's new to sync");
                             hasChanged = true;
                         }
                         else
                         {
-                            string outlookId = syncRecords.OutlookEntity.Id ?? "";
+                            string outlookId = syncMapping.OutlookEntity.Id ?? "";
                             bool seen = processedOutlookSideEntryIds.Contains(outlookId);
 
                             // When Outlook wins conflicts, a mapped item whose Outlook copy was
@@ -929,7 +929,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                             else
                             {
                                 hasChanged = HasChanged(
-                                    syncRecords.ApiEntity, false,
+                                    syncMapping.ApiEntity, false,
                                     apiItem, "Item detected as updated at API side");
 
                                 // An unchanged server item whose Outlook copy is missing is still
@@ -938,13 +938,13 @@ namespace TelraLin.OutlookPlugin.SyncServices
                                 // is left alone.
                                 if (!hasChanged && !_remoteId.IsolatedByOutlookFolder && !seen)
                                 {
-                                    checkModified = true;
+                                    reimportIfMissing = true;
                                     Logger.WriteDebugLog("Attempting to re-import " + apiItem.Id + " because the original item was not found during initial scan of Outlook");
                                 }
                             }
                         }
 
-                        if (hasChanged || checkModified)
+                        if (hasChanged || reimportIfMissing)
                         {
                             itemsToAdd.Add(apiItem, hasChanged);
                         }
