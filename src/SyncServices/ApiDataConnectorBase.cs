@@ -17,7 +17,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
     {
         private readonly IRestApiClient<T, TResponse> restApiClient;
         protected IRestApiClient<T, TResponse> ApiClient => restApiClient;
-        private readonly ImportManager<T> innerData = new ImportManager<T>();
+        private readonly ImportManager<T> importManager = new ImportManager<T>();
         private readonly IPictureDataQueue pictureDataQueue = new InMemoryPictureDataQueue();
         private IPictureUploader pictureUploader;
         private SyncParameters _parameters;
@@ -70,7 +70,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
         public SyncElementObject Delete(SyncAttemptDataElement syncTracker, IDataWrapper<T> data)
         {
-            innerData.Delete(data.Data);
+            importManager.Delete(data.Data);
             return null;
         }
 
@@ -80,7 +80,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
             // loop if batches never run out.
             for (var i = 0; i < 10_000; i++)
             {
-                var itemsToDelete = innerData.GetDelete();
+                var itemsToDelete = importManager.GetDelete();
                 if (!itemsToDelete.Any())
                 {
                     break;
@@ -92,14 +92,14 @@ namespace TelraLin.OutlookPlugin.SyncServices
             // server ids.
             for (var i = 0; i < 10_000; i++)
             {
-                var itemsToAdd = innerData.GetInsert();
+                var itemsToAdd = importManager.GetInsert();
                 if (itemsToAdd.Any())
                 {
                     ProcessUpdateData(syncTracker, itemsToAdd, ModeUpdate.Insert);
                     continue;
                 }
 
-                var itemsToUpdate = innerData.GetUpdate();
+                var itemsToUpdate = importManager.GetUpdate();
                 if (!itemsToUpdate.Any())
                 {
                     break;
@@ -359,7 +359,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                     pictureDataQueue.Put(newDataWrapper.Data.Id, picture);
                 }
             }
-            innerData.Import(connectedData, newDataWrapper.Data);
+            importManager.Import(connectedData, newDataWrapper.Data);
         }
 
         public virtual void SetDateRange(DateTime dateMin, DateTime dateMax)
