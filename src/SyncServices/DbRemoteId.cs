@@ -92,15 +92,15 @@ namespace TelraLin.OutlookPlugin.SyncServices
 			}
 			if (!keysByFolderType.ContainsKey(type))
 			{
-				var key = registryPath;
+				var keyPath = registryPath;
 				if (!string.IsNullOrEmpty(folderId))
 				{
 					// With no folder id the type name sits directly under the user path.
-					key += @"\" + folderId;
+					keyPath += @"\" + folderId;
 				}
-				key += @"\" + Enum.GetName(typeof(FolderType), type);
-				var subKey = RegistryPreferenceStorage.EnsureSubKey(_parentStorage.RegistryKey, key, true);
-				keysByFolderType.Add(type, Tuple.Create(subKey, key));
+				keyPath += @"\" + Enum.GetName(typeof(FolderType), type);
+				var subKey = RegistryPreferenceStorage.EnsureSubKey(_parentStorage.RegistryKey, keyPath, true);
+				keysByFolderType.Add(type, Tuple.Create(subKey, keyPath));
 				return subKey;
 			}
 			return keysByFolderType[type].Item1;
@@ -116,11 +116,11 @@ namespace TelraLin.OutlookPlugin.SyncServices
 		private static DateTime? ParseLastUpdatedUtcInner(string dateValue)
 		{
 			if (!string.IsNullOrEmpty(dateValue) &&
-				DateTime.TryParseExact(dateValue, DateFormatUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var ret))
+				DateTime.TryParseExact(dateValue, DateFormatUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed))
 			{
 				// "u" gives "2024-05-01 13:45:00Z"; AssumeUniversal plus ToUniversalTime keeps the
 				// result in UTC with Kind Utc.
-				return ret.ToUniversalTime();
+				return parsed.ToUniversalTime();
 			}
 
 			return null;
