@@ -220,22 +220,22 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
         public void Initialize()
         {
-            Exception exTmp = null;
-            Redemption.RDOFolder contactFolder;
+            Exception accessError = null;
+            Redemption.RDOFolder folder;
             try
             {
-                contactFolder = Folder;
+                folder = Folder;
             }
             catch (Exception ex)
             {
-                exTmp = ex;
-                contactFolder = null;
+                accessError = ex;
+                folder = null;
             }
 
-            if (contactFolder == null)
+            if (folder == null)
             {
                 // Also thrown when Folder returns null without an exception.
-                throw new InvalidOperationException($"Unable to access synchronization folder for {FolderType}. Please use Settings to set up a valid folder.", exTmp);
+                throw new InvalidOperationException($"Unable to access synchronization folder for {FolderType}. Please use Settings to set up a valid folder.", accessError);
             }
         }
 
