@@ -79,7 +79,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
             return null;
         }
 
-        protected virtual bool SetPicture(byte[] value, TRDO source)
+        protected virtual bool SetPicture(byte[] value, TRDO target)
         {
             return false;
         }

@@ -359,15 +359,15 @@ namespace TelraLin.OutlookPlugin.SyncServices
 		}
 
 
-		protected override bool SetPicture(byte[] value, IRDOContactItem source)
+		protected override bool SetPicture(byte[] value, IRDOContactItem target)
 		{
 			bool modified = false;
 
 			// An existing picture is always removed first, so null clears the picture and any
 			// value replaces it; true is returned whenever either step ran.
-			if (source.HasPicture)
+			if (target.HasPicture)
 			{
-				source.RemovePicture();
+				target.RemovePicture();
 				modified = true;
 			}
 
@@ -376,7 +376,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 				var filePath = TempFilePath;
 				// AddPicture takes a file path, hence the bytes go through the temp file.
 				File.WriteAllBytes(filePath, value);
-				source.AddPicture(filePath);
+				target.AddPicture(filePath);
 				modified = true;
 			}
 
