@@ -86,8 +86,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 		public IHasNameAndValue[] Wrap(T source)
 		{
 			// Values are read once, now, so later changes to source do not affect the filter.
-			var ret = keyProperties.Select(p => new ReflectorPropertyInfo(p, source)).ToArray();
-			return ret;
+			return keyProperties.Select(p => new ReflectorPropertyInfo(p, source)).ToArray();
 		}
 
 		public IEnumerable<TData> Filter<TData>(IHasNameAndValue[] keyFields, IEnumerable<TData> potentialMatches, Func<TData, T> converter)
