@@ -28,8 +28,8 @@ namespace TelraLin.OutlookPlugin.SyncServices
         {
             if (!string.IsNullOrEmpty(MapCompanyObjectId))
             {
-                ObjectDescriptor companyDescriptor = remoteDescriptors.FirstOrDefault(t => t.ApiName == MapObjectData.MapObjectId);
-                FieldDescriptor? maybeMapCompanyField = companyDescriptor.Fields?.Where(f => f.IsRelatedTo(MapCompanyObjectId)).Cast<FieldDescriptor?>().FirstOrDefault();
+                ObjectDescriptor mappedObjectDescriptor = remoteDescriptors.FirstOrDefault(t => t.ApiName == MapObjectData.MapObjectId);
+                FieldDescriptor? maybeMapCompanyField = mappedObjectDescriptor.Fields?.Where(f => f.IsRelatedTo(MapCompanyObjectId)).Cast<FieldDescriptor?>().FirstOrDefault();
                 if (maybeMapCompanyField.HasValue)
                 {
                     return maybeMapCompanyField.Value.Name;
