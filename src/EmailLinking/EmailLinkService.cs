@@ -463,7 +463,7 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                         { model.JoinRecordField, record.Id },
                     };
                     // The link's Name is the stored subject cut to 255 characters.
-                    if (model.HasJoinName) { links["Name"] = Truncate(fields["Subject"], 255); }
+                    if (model.HasJoinName) { links["Name"] = Truncate(fields["Subject"], DefaultTextLength); }
 
                     _api.InsertRecord(model.JoinObject, links, model.JoinMultiLookups);
                     result.Added++;
