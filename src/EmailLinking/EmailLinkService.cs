@@ -556,10 +556,10 @@ namespace TelraLin.OutlookPlugin.EmailLinking
                     foreach (IDictionary<string, string> row in _api.QueryRecords(
                                  model.JoinObject, new[] { "Id", model.JoinRecordField }, model.JoinEmailField + "=" + SqlValue(id), 500, 0))
                     {
-                        string record;
-                        if (row.TryGetValue(model.JoinRecordField, out record) && !string.IsNullOrWhiteSpace(record))
+                        string recordId;
+                        if (row.TryGetValue(model.JoinRecordField, out recordId) && !string.IsNullOrWhiteSpace(recordId))
                         {
-                            linked.Add(record.Trim());
+                            linked.Add(recordId.Trim());
                         }
                     }
                 }
