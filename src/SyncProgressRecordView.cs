@@ -73,11 +73,11 @@ namespace TelraLin.OutlookPlugin
 		/// </summary>
 		private static void SetText<T>(IEnumerable<T> controls, string[] values) where T : Control
 		{
-			int num = 0;
+			int index = 0;
 			foreach (T control in controls)
 			{
-				control.Text = ((num < values.Length) ? values[num] : string.Empty);
-				num++;
+				control.Text = ((index < values.Length) ? values[index] : string.Empty);
+				index++;
 			}
 		}
 
