@@ -117,13 +117,13 @@ namespace TelraLin.OutlookPlugin
 				EnableReportButton();
 				// Records are grouped once by (success, direction); Tuple compares by value, so
 				// these keys match the ones stored per tile.
-				Dictionary<Tuple<bool, SyncDirection>, IGrouping<Tuple<bool, SyncDirection>, SyncElementObject>> elementsCountByStateAndSyncKinds = _syncSession.Objects!.GroupBy((SyncElementObject v) => Tuple.Create(v.Success, v.SyncDirection)).ToDictionary((IGrouping<Tuple<bool, SyncDirection>, SyncElementObject> v) => v.Key);
-				foreach (ISummaryElement allPanel in AllPanels)
+				Dictionary<Tuple<bool, SyncDirection>, IGrouping<Tuple<bool, SyncDirection>, SyncElementObject>> elementsByStateAndDirection = _syncSession.Objects!.GroupBy((SyncElementObject v) => Tuple.Create(v.Success, v.SyncDirection)).ToDictionary((IGrouping<Tuple<bool, SyncDirection>, SyncElementObject> v) => v.Key);
+				foreach (ISummaryElement tile in AllPanels)
 				{
-					Tuple<bool, SyncDirection> key = summaryElements[allPanel];
+					Tuple<bool, SyncDirection> key = summaryElements[tile];
 					// A pair with no records has no group, so its tile shows 0 rather than failing
 					// the lookup.
-					allPanel.DataCount = elementsCountByStateAndSyncKinds.ContainsKey(key) ? elementsCountByStateAndSyncKinds[key]!.Count() : 0;
+					tile.DataCount = elementsByStateAndDirection.ContainsKey(key) ? elementsByStateAndDirection[key]!.Count() : 0;
 				}
 			}
 		}
