@@ -170,9 +170,9 @@ namespace TelraLin.OutlookPlugin
 					index++;
 					continue;
 				}
-				SyncProgressRecordView syncProgressRecordView = new SyncProgressRecordView();
-				CreateSyncProgressRecordControl(syncProgressRecordView);
-				SetFieldValues(syncProgressRecordView, allElements[index]);
+				SyncProgressRecordView recordView = new SyncProgressRecordView();
+				CreateSyncProgressRecordControl(recordView);
+				SetFieldValues(recordView, allElements[index]);
 				index++;
 				// Row index is taken after the increment because row 0 holds the "more data"
 				// label.
@@ -181,7 +181,7 @@ namespace TelraLin.OutlookPlugin
 					SizeType = SizeType.AutoSize,
 					Height = 0f
 				});
-				detailPanel!.Controls.Add(syncProgressRecordView, 0, index);
+				detailPanel!.Controls.Add(recordView, 0, index);
 			}
 			for (; index < records.Count; index++)
 			{
