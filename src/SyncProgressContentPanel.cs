@@ -254,14 +254,14 @@ namespace TelraLin.OutlookPlugin
 			case FolderType.Contacts:
 			{
 				SyncServices.ContactData contactData = (SyncServices.ContactData)data.Data!;
-				string? text = contactData.FullName;
-				if (string.IsNullOrEmpty(text))
+				string? fullName = contactData.FullName;
+				if (string.IsNullOrEmpty(fullName))
 				{
 					// Falls back to first and last name when the full name is empty; Trim removes
 					// the stray space when one part is missing.
-					text = string.Join(" ", new[] { contactData.FirstName, contactData.LastName })?.Trim();
+					fullName = string.Join(" ", new[] { contactData.FirstName, contactData.LastName })?.Trim();
 				}
-				yield return FormatAsDeleted(data, text!);
+				yield return FormatAsDeleted(data, fullName!);
 				yield return contactData.Email1Address;
 				yield return contactData.CompanyName ?? contactData.CompanyId;
 				break;
