@@ -438,9 +438,9 @@ namespace TelraLin.OutlookPlugin
 				using (StreamWriter streamWriter = new StreamWriter(output, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)))
 				{
 					WriteCsvLine(streamWriter, GetFieldCaptions(includeFull: true));
-					foreach (SyncElementObject @object in _syncSession!.Objects!)
+					foreach (SyncElementObject element in _syncSession!.Objects!)
 					{
-						WriteCsvLine(streamWriter, GetFieldValues(@object, includeFull: true));
+						WriteCsvLine(streamWriter, GetFieldValues(element, includeFull: true));
 					}
 					streamWriter.Flush();
 				}
