@@ -455,10 +455,10 @@ namespace TelraLin.OutlookPlugin
 		/// </summary>
 		private static void WriteCsvLine(StreamWriter writer, IEnumerable<string?> data)
 		{
-			bool flag = false;
+			bool writeSeparator = false;
 			foreach (string? datum in data)
 			{
-				if (flag)
+				if (writeSeparator)
 				{
 					writer.Write(',');
 				}
@@ -468,7 +468,7 @@ namespace TelraLin.OutlookPlugin
 					writer.Write(datum!.Replace(CsvQuoteString, CsvQuoteDouble));
 					writer.Write('"');
 				}
-				flag = true;
+				writeSeparator = true;
 			}
 			writer.WriteLine();
 		}
