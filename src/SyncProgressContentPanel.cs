@@ -464,9 +464,9 @@ namespace TelraLin.OutlookPlugin
 				}
 				if (!string.IsNullOrWhiteSpace(datum))
 				{
-					writer.Write('"');
+					writer.Write(CsvQuote);
 					writer.Write(datum!.Replace(CsvQuoteString, CsvQuoteDouble));
-					writer.Write('"');
+					writer.Write(CsvQuote);
 				}
 				writeSeparator = true;
 			}
