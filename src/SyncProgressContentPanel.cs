@@ -292,7 +292,7 @@ namespace TelraLin.OutlookPlugin
 			}
 			control.SetError(data.ErrorDescription);
 			// The measured height is multiplied by dpiFactor, which starts at 1.
-			control.Size = new Size(detailPanel!.Width, (int)((float)control.CalculateHeight() * dpiFactor));
+			control.Size = new Size(detailPanel!.Width, (int)(control.CalculateHeight() * dpiFactor));
 			control.Visible = true;
 			control.ResumeLayout(performLayout: true);
 		}
