@@ -432,12 +432,12 @@ namespace TelraLin.OutlookPlugin
                 {
                     foreach (var pair in panels)
                     {
-                        var buttonActive = pair.Key;
-                        if (ReferenceEquals(button, buttonActive))
+                        var tabButton = pair.Key;
+                        if (ReferenceEquals(button, tabButton))
                         {
-                            buttonActive.BackColor = System.Drawing.SystemColors.ControlDark;
+                            tabButton.BackColor = System.Drawing.SystemColors.ControlDark;
                             pair.Value.Visible = true;
-                            var form = buttonActive.FindForm();
+                            var form = tabButton.FindForm();
                             // When the active page has save and revert buttons, the form's Enter
                             // and Esc keys go to them.
                             if (form != null && pair.Value is IConfigurationPage page)
@@ -448,7 +448,7 @@ namespace TelraLin.OutlookPlugin
                         }
                         else
                         {
-                            buttonActive.BackColor = System.Drawing.Color.Transparent;
+                            tabButton.BackColor = System.Drawing.Color.Transparent;
                             pair.Value.Visible = false;
                         }
                     }
