@@ -142,11 +142,11 @@ namespace TelraLin.OutlookPlugin
         {
             // Buttons are only enabled when no login is running; the contacts and events tabs also
             // need a signed-in user.
-            var e = enable && loginWorker.CanRun;
-            pageLogin.Enabled = e;
-            btnSignIn.Enabled = e;
-            btnEvents.Enabled = e && mainLogic.IsLoggedIn;
-            btnContacts.Enabled = e && mainLogic.IsLoggedIn;
+            var enabled = enable && loginWorker.CanRun;
+            pageLogin.Enabled = enabled;
+            btnSignIn.Enabled = enabled;
+            btnEvents.Enabled = enabled && mainLogic.IsLoggedIn;
+            btnContacts.Enabled = enabled && mainLogic.IsLoggedIn;
         }
 
         /// <summary>
