@@ -157,13 +157,13 @@ namespace TelraLin.OutlookPlugin
 
         private void InitializeLogin(bool suspendWhenEnableButtons)
         {
-            var isLogged = mainLogic.IsLoggedIn;
+            var isLoggedIn = mainLogic.IsLoggedIn;
             // Work is done only when the login state has changed since the last check, so the
             // timer tick is cheap while nothing changes.
-            if (isLogged != pageLogin.IsLoggedIn)
+            if (isLoggedIn != pageLogin.IsLoggedIn)
             {
-                pageLogin.IsLoggedIn = isLogged;
-                if (!isLogged)
+                pageLogin.IsLoggedIn = isLoggedIn;
+                if (!isLoggedIn)
                 {
                     GoToLogin();
                 }
