@@ -169,7 +169,7 @@ namespace TelraLin.OutlookPlugin {
 
         private void ConfigurationPage_KeyPress(object sender, KeyPressEventArgs e) {
             // Enter acts like a click. Marking it handled stops any further processing of the key.
-            if( e.KeyChar == (char)13 && this.cmdLogIn.Enabled ) {
+            if( e.KeyChar == (char)Keys.Enter && this.cmdLogIn.Enabled ) {
                 e.Handled = true;
                 AttemptLogIn();
             }
