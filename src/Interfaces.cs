@@ -73,7 +73,7 @@ namespace TelraLin.OutlookPlugin
     public interface IUserSettingsLoader
     {
         UserConfigurableSettings Settings { get; set; }
-        Task SaveAsync(bool showErrors);
+        Task SaveAsync(bool notifySaved);
         void PreloadSettings();
     }
 

@@ -280,7 +280,7 @@ namespace TelraLin.OutlookPlugin
 			this.RefreshRemoteDescriptors(quickMode);
 			// A quick refresh is never saved, so the smaller descriptor list is not written to
 			// disk.
-			return quickMode ? Task.Delay(0) : userSettingsLoader.SaveAsync(showErrors: false);
+			return quickMode ? Task.Delay(0) : userSettingsLoader.SaveAsync(notifySaved: false);
 		}
 
 		public void InitializeOutlookApis()
