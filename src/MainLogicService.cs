@@ -127,9 +127,9 @@ namespace TelraLin.OutlookPlugin
 				{
 					case FolderType.Contacts:
 						var apiWorker = new ApiAccountWorker { ApiClient = factory.ApiClient };
-						using (var odata = factory.CreateConnectorContacts())
+						using (var outlookConnector = factory.CreateConnectorContacts())
 						{
-							var contactSyncLogic = new SyncLogic<ContactData>(odata,
+							var contactSyncLogic = new SyncLogic<ContactData>(outlookConnector,
 								factory.RemoteContactDataConnector, factory.OutlookDeletedContactDataConnector, factory.RemoteDeletedContactDataConnector,
 								factory.DbRemoteId, userSettingsLoader.Settings.Contacts, newAttemptRecord);
 
@@ -160,9 +160,9 @@ namespace TelraLin.OutlookPlugin
 						break;
 
 					case FolderType.Calendar:
-						using (var odata = factory.CreateConnectorEvents())
+						using (var outlookConnector = factory.CreateConnectorEvents())
 						{
-							var eventSyncLogic = new SyncLogic<EventData>(odata,
+							var eventSyncLogic = new SyncLogic<EventData>(outlookConnector,
 								factory.RemoteEventDataConnector, factory.OutlookDeletedEventDataConnector, factory.RemoteDeletedEventDataConnector,
 								factory.DbRemoteId, userSettingsLoader.Settings.Events, newAttemptRecord);
 							eventSyncLogic.RunSynchronously();
@@ -257,16 +257,16 @@ namespace TelraLin.OutlookPlugin
 			bool didQuick = false;
 			if (quickMode && settings.RemoteDescriptors != null)
 			{
-				var hashRemove = new HashSet<string>();
+				var mappedObjectIds = new HashSet<string>();
 				// Objects used by sync mappings are left out of the prefilled list so that their
 				// descriptions are fetched fresh; empty strings stand in for unset ids so the set
 				// never holds null.
-				hashRemove.Add(settings.Contacts.MapCompanyObjectId ?? "");
-				hashRemove.Add(settings.Contacts.MapObjectData.MapObjectId ?? "");
-				hashRemove.Add(settings.Events.MapObjectData.MapObjectId ?? "");
+				mappedObjectIds.Add(settings.Contacts.MapCompanyObjectId ?? "");
+				mappedObjectIds.Add(settings.Contacts.MapObjectData.MapObjectId ?? "");
+				mappedObjectIds.Add(settings.Events.MapObjectData.MapObjectId ?? "");
 
 				// we don't need all system objects, just ones which are really used during a sync run
-				prefilledObjects.AddRange(settings.RemoteDescriptors.Where(d => d.Fields != null && !hashRemove.Contains(d.ApiName)));
+				prefilledObjects.AddRange(settings.RemoteDescriptors.Where(d => d.Fields != null && !mappedObjectIds.Contains(d.ApiName)));
 				didQuick = true;
 			}
 
