@@ -66,7 +66,7 @@ namespace TelraLin.OutlookPlugin
 
         public void NotifyWarning(string message)
         {
-            NotifyWarning((Control)null, message);
+            NotifyWarning(null, message);
         }
 
         static Control FixControl(Control control)
