@@ -84,15 +84,15 @@ namespace TelraLin.OutlookPlugin
 
         public static RegistryKey EnsureSubKey(RegistryKey parent, string path, bool writable)
         {
-            var returnValue = parent.OpenSubKey(path, writable);
+            var key = parent.OpenSubKey(path, writable);
             // A read-only open never creates the key; it returns null when the key is missing.
-            if (returnValue == null && writable)
+            if (key == null && writable)
             {
                 return parent.CreateSubKey(path);
             }
             else
             {
-                return returnValue;
+                return key;
             }
         }
 
@@ -105,9 +105,9 @@ namespace TelraLin.OutlookPlugin
         {
             var stored = RegistryKey.GetValue(name) as string;
             // Invariant culture, so "01:30:00" reads as 90 minutes on every machine locale.
-            if (!string.IsNullOrEmpty(stored) && TimeSpan.TryParse(stored, CultureInfo.InvariantCulture, out var returnValue))
+            if (!string.IsNullOrEmpty(stored) && TimeSpan.TryParse(stored, CultureInfo.InvariantCulture, out var timeSpan))
             {
-                return returnValue;
+                return timeSpan;
             }
             return null;
         }
@@ -165,8 +165,8 @@ namespace TelraLin.OutlookPlugin
                     return;
                 }
                 var plain = Encoding.UTF8.GetBytes(value);
-                var protectedB = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
-                RegistryKey.SetValue(NameRefreshToken, Convert.ToBase64String(protectedB));
+                var protectedBytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
+                RegistryKey.SetValue(NameRefreshToken, Convert.ToBase64String(protectedBytes));
             }
         }
 
@@ -249,7 +249,7 @@ namespace TelraLin.OutlookPlugin
                     var v = RegistryKey.GetValue(NamePreserveAuthentication);
                     // Only a DWORD counts; a value of any other type, or no value, reads as true.
                     if (v is int i)
-                        return Convert.ToInt32(i, CultureInfo.InvariantCulture) != 0;
+                        return i != 0;
                 }
                 catch { }
                 return true;
@@ -265,7 +265,7 @@ namespace TelraLin.OutlookPlugin
                 // Only a DWORD is read as a boolean, so 0 is false and any other number is true;
                 // anything else is null and the caller chooses the default.
                 if (v is int i)
-                    return Convert.ToInt32(i, CultureInfo.InvariantCulture) != 0;
+                    return i != 0;
             }
             catch { }
             return null;
@@ -320,9 +320,9 @@ namespace TelraLin.OutlookPlugin
                 var stored = RegistryKey.GetValue(name) as string;
                 // AssumeUniversal with no RoundtripKind, so the result comes back in local time.
                 if (!string.IsNullOrEmpty(stored) && DateTime.TryParseExact(stored, DateTimeFormat, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal, out var returnValue))
+                    DateTimeStyles.AssumeUniversal, out var lastSync))
                 {
-                    return returnValue;
+                    return lastSync;
                 }
             }
             return null;
