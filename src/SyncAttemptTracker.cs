@@ -21,24 +21,24 @@ namespace TelraLin.OutlookPlugin
 
         public SyncAttemptDataElement GetLastAttempt(FolderType folderTypeId)
         {
-            if (!currentSyncAttempts.TryGetValue(folderTypeId, out var returnValue))
+            if (!currentSyncAttempts.TryGetValue(folderTypeId, out var attempt))
             {
                 // When there is no attempt in memory, the stored last sync is used as both start
                 // and finish, and the result is cached.
                 var lastSync = _preferenceStorage.GetLastSync(folderTypeId);
                 if (lastSync.HasValue)
                 {
-                    returnValue = new SyncAttemptDataElement
+                    attempt = new SyncAttemptDataElement
                     {
                         ItemsType = folderTypeId,
                         Started = lastSync.Value,
                         Completed = lastSync.Value
                     };
-                    currentSyncAttempts[folderTypeId] = returnValue;
+                    currentSyncAttempts[folderTypeId] = attempt;
                 }
             }
             // Returns null when there is no attempt in memory and no stored time.
-            return returnValue;
+            return attempt;
         }
 
         public void SaveState()
@@ -47,18 +47,18 @@ namespace TelraLin.OutlookPlugin
 
         public SyncAttemptDataElement StartNewAttempt(FolderType folderTypeId, bool fromUi)
         {
-            var returnValue = new SyncAttemptDataElement
+            var attempt = new SyncAttemptDataElement
             {
                 AttemptFromUi = fromUi,
                 ItemsType = folderTypeId,
                 Started = DateTime.Now,
                 CurrentSession = true
             };
-            currentSyncAttempts[folderTypeId] = returnValue;
+            currentSyncAttempts[folderTypeId] = attempt;
             // The start time, not the finish, is saved, so a restart treats a started attempt as
             // completed at that time.
-            _preferenceStorage.SetLastSync(folderTypeId, returnValue.Started);
-            return returnValue;
+            _preferenceStorage.SetLastSync(folderTypeId, attempt.Started);
+            return attempt;
         }
 
         /// <summary>
