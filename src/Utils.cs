@@ -137,8 +137,8 @@ namespace TelraLin.OutlookPlugin
             var members = enumType.GetMembers().Where(m => m.DeclaringType == enumType);
             foreach (var member in members)
             {
-                var descriptAttribute = member.GetCustomAttribute<DescriptionAttribute>();
-                var description = descriptAttribute?.Description;
+                var descriptionAttribute = member.GetCustomAttribute<DescriptionAttribute>();
+                var description = descriptionAttribute?.Description;
                 if (!string.IsNullOrEmpty(description))
                 {
                     list.Add(new EnumDataInfo<T>()
