@@ -424,12 +424,12 @@ namespace TelraLin.OutlookPlugin
             const long MaxSize = 50 * 1024 * 1024;
             if (logFolder != null && logFolder.Exists)
             {
-                long currentSize = MaxSize;
+                long remainingSize = MaxSize;
                 foreach (var f in logFolder.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc))
                 {
-                    currentSize -= f.Length;
+                    remainingSize -= f.Length;
                     --deleteCountThreshold;
-                    if (currentSize <= 0)
+                    if (remainingSize <= 0)
                     {
                         try
                         {
