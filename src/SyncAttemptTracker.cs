@@ -19,22 +19,22 @@ namespace TelraLin.OutlookPlugin
             _preferenceStorage = preferenceStorage;
         }
 
-        public SyncAttemptDataElement GetLastAttempt(FolderType folderTypeId)
+        public SyncAttemptDataElement GetLastAttempt(FolderType folderType)
         {
-            if (!currentSyncAttempts.TryGetValue(folderTypeId, out var attempt))
+            if (!currentSyncAttempts.TryGetValue(folderType, out var attempt))
             {
                 // When there is no attempt in memory, the stored last sync is used as both start
                 // and finish, and the result is cached.
-                var lastSync = _preferenceStorage.GetLastSync(folderTypeId);
+                var lastSync = _preferenceStorage.GetLastSync(folderType);
                 if (lastSync.HasValue)
                 {
                     attempt = new SyncAttemptDataElement
                     {
-                        ItemsType = folderTypeId,
+                        ItemsType = folderType,
                         Started = lastSync.Value,
                         Completed = lastSync.Value
                     };
-                    currentSyncAttempts[folderTypeId] = attempt;
+                    currentSyncAttempts[folderType] = attempt;
                 }
             }
             // Returns null when there is no attempt in memory and no stored time.
@@ -45,28 +45,28 @@ namespace TelraLin.OutlookPlugin
         {
         }
 
-        public SyncAttemptDataElement StartNewAttempt(FolderType folderTypeId, bool fromUi)
+        public SyncAttemptDataElement StartNewAttempt(FolderType folderType, bool fromUi)
         {
             var attempt = new SyncAttemptDataElement
             {
                 AttemptFromUi = fromUi,
-                ItemsType = folderTypeId,
+                ItemsType = folderType,
                 Started = DateTime.Now,
                 CurrentSession = true
             };
-            currentSyncAttempts[folderTypeId] = attempt;
+            currentSyncAttempts[folderType] = attempt;
             // The start time, not the finish, is saved, so a restart treats a started attempt as
             // completed at that time.
-            _preferenceStorage.SetLastSync(folderTypeId, attempt.Started);
+            _preferenceStorage.SetLastSync(folderType, attempt.Started);
             return attempt;
         }
 
         /// <summary>
         /// At most one entry is returned: the latest attempt, if it started after minStart.
         /// </summary>
-        public IEnumerable<SyncAttemptDataElement> GetHistory(DateTime minStart, FolderType folderTypeId)
+        public IEnumerable<SyncAttemptDataElement> GetHistory(DateTime minStart, FolderType folderType)
         {
-            var lastAttempt = GetLastAttempt(folderTypeId);
+            var lastAttempt = GetLastAttempt(folderType);
             if (lastAttempt != null && lastAttempt.Started > minStart)
                 yield return lastAttempt;
         }

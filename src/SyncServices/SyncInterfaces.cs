@@ -125,8 +125,8 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
     public interface ISyncAttemptTracker
     {
-        SyncAttemptDataElement StartNewAttempt(FolderType folderTypeId, bool fromUi);
-        SyncAttemptDataElement GetLastAttempt(FolderType folderTypeId);
+        SyncAttemptDataElement StartNewAttempt(FolderType folderType, bool fromUi);
+        SyncAttemptDataElement GetLastAttempt(FolderType folderType);
         void SaveState();
     }
 }

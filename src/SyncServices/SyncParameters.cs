@@ -76,9 +76,9 @@ namespace TelraLin.OutlookPlugin.SyncServices
         /// Contacts and Calendar get full defaults. Any other folder type gets only its FolderType,
         /// leaving the mapping objects null, which Clone and Equals then dereference.
         /// </summary>
-        public static SyncParameters CreateDefault(FolderType folderTypeId)
+        public static SyncParameters CreateDefault(FolderType folderType)
         {
-            switch (folderTypeId)
+            switch (folderType)
             {
                 case FolderType.Contacts:
                     return new SyncParameters
@@ -128,7 +128,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 default:
                     return new SyncParameters
                     {
-                        FolderType = folderTypeId
+                        FolderType = folderType
                     };
             }
         }
