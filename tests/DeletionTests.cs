@@ -80,7 +80,7 @@ namespace TelraLin.OutlookPlugin.Tests
         {
             Assert.Equal("true", session.Server.GetRecords("Contact", includeDeleted: true).Single(r => r["Id"] == "21")["IsDeleted"]);
             Assert.Empty(session.Factory.GetDeletedQueue(FolderType.Contacts).ReadAll());
-            Assert.False(session.Factory.DbRemoteId.GetOutlookEntryId(FolderType.Contacts, "21").HasValue);
+            Assert.False(session.Factory.DbRemoteId.ByRemoteId(FolderType.Contacts, "21").HasValue);
         }
     }
 }

@@ -148,7 +148,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 			if (string.IsNullOrEmpty(data.OutlookEntity?.Id))
 			{
 				var apiEntityId = data.ApiEntity.Id;
-				var oldMapping = this.GetOutlookEntryId(folderType, apiEntityId);
+				var oldMapping = this.ByRemoteId(folderType, apiEntityId);
 				var oldOutlookId = oldMapping.OutlookEntity?.Id;
 				if (!string.IsNullOrEmpty(oldOutlookId))
 				{
@@ -212,7 +212,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
 			SetValue(GetKey(folderType), NameLastAnchor, value.HasValue ? SerializeDate(value.Value) : null);
 		}
 
-		public DataEntityPair GetOutlookEntryId(FolderType folderType, string remoteId)
+		public DataEntityPair ByRemoteId(FolderType folderType, string remoteId)
 		{
 			// Opened without create, so a lookup never adds empty keys.
 			using (var key = RegistryPreferenceStorage.EnsureSubKey(GetKey(folderType), remoteId, false))

@@ -323,7 +323,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
             {
                 // With no id given, the stored CRM-to-Outlook mapping supplies the Outlook entry
                 // id.
-                searchId = DbRemoteId.GetOutlookEntryId(FolderType, source.Id).OutlookEntity?.Id;
+                searchId = DbRemoteId.ByRemoteId(FolderType, source.Id).OutlookEntity?.Id;
             }
 
             if (!string.IsNullOrEmpty(searchId))

@@ -57,7 +57,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
     {
         bool IsolatedByOutlookFolder { get; }
         void SetMapping(FolderType folderType, DataEntityPair data);
-        DataEntityPair GetOutlookEntryId(FolderType folderType, string remoteId);
+        DataEntityPair ByRemoteId(FolderType folderType, string remoteId);
         DataEntityPair ByEntryId(string entryId);
         DateTime? GetLastAnchor(FolderType folderType);
         void SetLastAnchor(FolderType folderType, DateTime? value);

@@ -694,7 +694,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                 {
                     // The mapping is looked up from the server side when the Outlook entry id had
                     // no record, for example after the item moved to a new entry id.
-                    previousSyncMapping = _remoteId.GetOutlookEntryId(syncParameters.FolderType, apiMatch.Id);
+                    previousSyncMapping = _remoteId.ByRemoteId(syncParameters.FolderType, apiMatch.Id);
                 }
 
                 SyncDirection? dir;
@@ -905,7 +905,7 @@ namespace TelraLin.OutlookPlugin.SyncServices
                     // skips them.
                     if (processedServerSideIds.Add(apiItem.Id))
                     {
-                        var syncMapping = _remoteId.GetOutlookEntryId(syncParameters.FolderType, apiItem.Id);
+                        var syncMapping = _remoteId.ByRemoteId(syncParameters.FolderType, apiItem.Id);
 
                         bool hasChanged, reimportIfMissing = false;
                         if (!syncMapping.HasValue)
