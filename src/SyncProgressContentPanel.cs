@@ -430,7 +430,7 @@ namespace TelraLin.OutlookPlugin
 			DateTime now = DateTime.Now;
 			// The name is built from the local time to the second, e.g. "2024-03-05 141502.csv",
 			// so exports a second apart do not share a name.
-			string fileName = $"{now.Year:0000}-{now.Month:00}-{now.Day:00} {now.Hour:00}{now.Minute:00}{now.Second:00}.csv".ToString(CultureInfo.InvariantCulture);
+			string fileName = $"{now.Year:0000}-{now.Month:00}-{now.Day:00} {now.Hour:00}{now.Minute:00}{now.Second:00}.csv";
 			IFileOperation fileOperation = ClassFactory.Instance!.FileSystemHelper!.CreateExport(fileName);
 			using (Stream output = fileOperation.Create())
 			{

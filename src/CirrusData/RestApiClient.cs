@@ -1806,7 +1806,7 @@ namespace TelraLin.OutlookPlugin.CirrusData
                                 }
                                 catch (Exception ex)
                                 {
-                                    ClassFactory.Instance.Logger.Log($"Unable to parse \"" + strValue + "\" as type \"" + property.PropertyType.FullName + "\": " + ex.GetType().FullName + " " + ex.Message, ex);
+                                    ClassFactory.Instance.Logger.Log("Unable to parse \"" + strValue + "\" as type \"" + property.PropertyType.FullName + "\": " + ex.GetType().FullName + " " + ex.Message, ex);
                                     value = null;
                                 }
 

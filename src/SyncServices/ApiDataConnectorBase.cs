@@ -186,11 +186,11 @@ namespace TelraLin.OutlookPlugin.SyncServices
 
                 var syncElem = new SyncElementObject()
                 {
-                    Id = (r.Success ? r.Id : null) ?? ((ApiDataEntity) data)?.Id ?? r.Id,
+                    Id = (r.Success ? r.Id : null) ?? data?.Id ?? r.Id,
                     ErrorDescription = r.ErrorMessage,
                     Success = r.Success,
                     SyncDirection = SyncDirection.OutlookToTelraLin,
-                    Data = (ApiDataEntity) data ?? r,
+                    Data = data ?? r,
                     IsDeleted = modeUpdate == ModeUpdate.Delete
                 };
                 syncTracker.Add(syncElem);
