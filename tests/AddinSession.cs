@@ -141,7 +141,7 @@ namespace TelraLin.OutlookPlugin.Tests
         /// <summary>Stops the add-in and starts it again on the same store, as a restart of Outlook does.</summary>
         public void Restart()
         {
-            Addin?.Stop();
+            StopAddin();
             Outlook = new Outlook.Application(Path.Combine(Folder, "store.xml"));
             Addin = new AddinModule();
             Addin.Start(Outlook);
@@ -209,9 +209,21 @@ namespace TelraLin.OutlookPlugin.Tests
         public static string MessageText(Form messageBox) =>
             (string)messageBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(messageBox);
 
-        public void Dispose()
+        /// <summary>
+        /// Stops the add-in, then finalizes the fonts of its closed panes at once: libgdiplus frees
+        /// fonts on the finalizer thread unsafely while this thread makes new ones, and now and then
+        /// the test host dies of a double free in GdipDeleteFont.
+        /// </summary>
+        private void StopAddin()
         {
             Addin?.Stop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        public void Dispose()
+        {
+            StopAddin();
             Addin = null;
             Server?.Dispose();
             try
